@@ -1,0 +1,13 @@
+namespace DXApplication1.Services;
+
+/// <summary>
+/// Plain data holder for progress updates; percent is not clamped here.
+/// </summary>
+public class InstallProgress
+{
+    public int PercentComplete { get; set; }
+
+    public string StatusMessage { get; set; } = string.Empty;
+
+    public string LogMessage { get; set; } = string.Empty;
+}
