@@ -386,8 +386,8 @@ namespace DXApplication1
             // lines, launch button and reboot area keep their previous values.
             if (this.Vm == null || this.Vm.State == null)
             {
-                this.SetLabel(this.labelControl1, "操作结果", ColorNeutral);
-                this.SetLabel(this.lblSummary, "未获取到操作结果", ColorNeutral);
+                SetLabel(this.labelControl1, "操作结果", ColorNeutral);
+                SetLabel(this.lblSummary, "未获取到操作结果", ColorNeutral);
                 return;
             }
 
@@ -397,8 +397,8 @@ namespace DXApplication1
 
             if (cancelled)
             {
-                this.SetLabel(this.labelControl1, "操作已取消", ColorNeutral);
-                this.SetLabel(this.lblSummary, "操作已取消", ColorNeutral);
+                SetLabel(this.labelControl1, "操作已取消", ColorNeutral);
+                SetLabel(this.lblSummary, "操作已取消", ColorNeutral);
             }
             else if (succeeded)
             {
@@ -409,14 +409,14 @@ namespace DXApplication1
                 if (action == SetupAction.Uninstall &&
                     this.Vm.State.ResultMessage == "卸载未做全：已跳过删除安装目录，该目录仍留在机器上（其余步骤已完成）。")
                 {
-                    this.SetLabel(this.labelControl1, "卸载未做全", ColorWarn);
-                    this.SetLabel(this.lblSummary, "卸载未做全：已跳过删除安装目录，该目录仍留在机器上（其余步骤已完成）。", ColorWarn);
+                    SetLabel(this.labelControl1, "卸载未做全", ColorWarn);
+                    SetLabel(this.lblSummary, "卸载未做全：已跳过删除安装目录，该目录仍留在机器上（其余步骤已完成）。", ColorWarn);
                 }
                 else if (action == SetupAction.Uninstall &&
                     this.Vm.State.ResultMessage == "本机没有安装过本产品，无需卸载。")
                 {
-                    this.SetLabel(this.labelControl1, "无需卸载", ColorNeutral);
-                    this.SetLabel(this.lblSummary, "本机没有安装过本产品，无需卸载。", ColorNeutral);
+                    SetLabel(this.labelControl1, "无需卸载", ColorNeutral);
+                    SetLabel(this.lblSummary, "本机没有安装过本产品，无需卸载。", ColorNeutral);
                 }
                 else
                 {
@@ -428,26 +428,26 @@ namespace DXApplication1
                         && action != SetupAction.Uninstall)
                     {
                         RebootNoticeKind headKind = RebootNotice.For(action, DriverRunningNow());
-                        this.SetLabel(this.labelControl1,
+                        SetLabel(this.labelControl1,
                             RebootNotice.Headline(headKind), ColorError);
-                        this.SetLabel(this.lblSummary,
+                        SetLabel(this.lblSummary,
                             RebootNotice.ResultSummary(headKind), ColorWarn);
                     }
                     else
                     {
-                        this.SetLabel(this.labelControl1, doneText, ColorOk);
-                        this.SetLabel(this.lblSummary, doneText, ColorOk);
+                        SetLabel(this.labelControl1, doneText, ColorOk);
+                        SetLabel(this.lblSummary, doneText, ColorOk);
                     }
                 }
             }
             else
             {
-                this.SetLabel(this.labelControl1, "操作失败", ColorError);
+                SetLabel(this.labelControl1, "操作失败", ColorError);
                 // A blank failure message is replaced with "操作未完成", so the summary line is never
                 // empty.
                 string msg = string.IsNullOrWhiteSpace(this.Vm.State.ResultMessage)
                            ? "操作未完成" : this.Vm.State.ResultMessage;
-                this.SetLabel(this.lblSummary, msg, ColorError);
+                SetLabel(this.lblSummary, msg, ColorError);
             }
 
             this.lblPath.Text = "安装路径: " + this.Vm.State.InstallPath;

@@ -599,7 +599,7 @@ public static class EnvironmentChecker
         VolumeSpace destSpace = ProbeVolumeOrUnknown(probe, destVolume);
         // Both NotReady and Unreadable skip this check without a warning. That is unlike
         // CheckVolume, because this check never blocks.
-        if (destSpace.State != VolumeSpaceState.Available)
+        if (destSpace.State != VolumeSpaceState.Ready)
         {
             InstallerLogger.Warn(LogModule, $"卸载入口副本: 取不到 {destVolume} 可用空间, 净增量判定不了 (跳过预检)");
             return;
@@ -672,7 +672,7 @@ public static class EnvironmentChecker
             return;   // 同一个盘（或判不了盘符）— 上面已经判过
 
         VolumeSpace defaultSpace = ProbeVolumeOrUnknown(probe, defaultVolume);
-        if (defaultSpace.State != VolumeSpaceState.Available)
+        if (defaultSpace.State != VolumeSpaceState.Ready)
         {
             InstallerLogger.Warn(LogModule,
                 defaultSpace.Error is { } err

@@ -66,7 +66,7 @@ namespace DXApplication1.Services
         public bool AdapterBound { get; set; }
         /// <summary>绑定适配器的单名展示. null=无绑定或无法解析.</summary>
         public string BoundAdapterName { get; set; }
-        public List<string> Warnings { get; set; }
+        public List<string> Warnings { get; set; } = new List<string>();
         public string WarningText
         {
             get

@@ -5,6 +5,15 @@ namespace DXApplication1.Services;
 /// </summary>
 public class InstallProgress
 {
+    public InstallProgress() { }
+
+    public InstallProgress(int percentComplete, string statusMessage, string logMessage)
+    {
+        PercentComplete = percentComplete;
+        StatusMessage = statusMessage;
+        LogMessage = logMessage;
+    }
+
     public int PercentComplete { get; set; }
 
     public string StatusMessage { get; set; } = string.Empty;

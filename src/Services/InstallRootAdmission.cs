@@ -314,7 +314,7 @@ namespace DXApplication1.Services
             IRootPolicy policy = PolicyFor(action);
 
             // 该动作不接受命令行路径时, 用户给的路径直接拒绝。
-            if (source == RootSource.UserArgument && !policy.AcceptsCommandLinePath)
+            if (source == RootSource.CommandLine && !policy.AcceptsCommandLinePath)
             {
                 decision = new RootDecision(RootVerdict.RecognizedSuspect, RootIssue.None, RootTolerance.Reject, null,
                     false, false, false,

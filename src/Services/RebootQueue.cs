@@ -6,6 +6,20 @@ namespace DXApplication1.Services
 
     public enum RebootQueueVerdict { Allowed, Rejected, Undeterminable }
 
+    public sealed class RebootQueueReport
+    {
+        public RebootQueueReport(RebootQueueCheck check, int ourEntryCount, string detail)
+        {
+            Check = check;
+            OurEntryCount = ourEntryCount;
+            Detail = detail;
+        }
+
+        public RebootQueueCheck Check { get; }
+        public int OurEntryCount { get; }
+        public string Detail { get; }
+    }
+
     internal enum PathPresence { Missing, Directory, File, Unreadable }
 
     public interface IRebootQueue

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using DXApplication1.UI;
 
 namespace DXApplication1.Services;
 

@@ -26,6 +26,17 @@ public sealed class StepHeartbeat : IDisposable
     // 第二个线程发现已经停了, 静默返回。
     private int _stopped;
 
+    private const int TickIntervalMs = 5000;
+
+    public StepHeartbeat(IProgress<InstallProgress> progress, int percent, string stepName)
+    {
+        _progress = progress;
+        _percent = percent;
+        _stepName = stepName;
+        _stopwatch = Stopwatch.StartNew();
+        _timer = new Timer(OnTick, null, TickIntervalMs, TickIntervalMs);
+    }
+
     /// <summary>
     /// 停止心跳: 释放定时器并停表, 记录总耗时。可重复调用, 只有第一次生效。
     /// </summary>

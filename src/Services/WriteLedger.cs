@@ -17,6 +17,8 @@ namespace DXApplication1.Services
         private readonly object _lock = new object();
         private readonly List<WriteOpEntry> _ops = new List<WriteOpEntry>();
 
+        public WriteLedger(string module) { _module = module; }
+
         public void Succeeded(string op, string detail) => Record(new WriteOpEntry(op, true, detail, false, false));
         public void Failed(string op, string detail, bool needsReboot = false, bool blocking = true)
             => Record(new WriteOpEntry(op, false, detail, needsReboot, blocking));

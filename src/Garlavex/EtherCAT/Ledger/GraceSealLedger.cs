@@ -12,6 +12,8 @@ namespace Garlavex.EtherCAT.Ledger
     {
         internal GraceSealVerdict Verdict { get; }
         internal string Reason { get; }
+
+        internal GraceSealProbe(GraceSealVerdict verdict, string reason) { Verdict = verdict; Reason = reason; }
     }
 
     /// <summary>

@@ -1,0 +1,14 @@
+using DXApplication1.Services;
+
+namespace DXApplication1
+{
+    internal static class Program
+    {
+        [STAThread]
+        private static int Main()
+        {
+            InstallerLogger.Initialize();
+            return 0;
+        }
+    }
+}
