@@ -1,6 +1,9 @@
 using System.IO;
 using System.Runtime.CompilerServices;
 
+// HKLM is one store for the whole test process: tests that seed it must not run side by side.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace DXApplication1.Tests;
 
 /// <summary>Points Mono's registry at a temporary folder before any test touches HKLM.</summary>
