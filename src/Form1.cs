@@ -246,7 +246,7 @@ namespace DXApplication1
                     // 「取消」按钮: 执行中也要显示。
                     e.DocumentActions.Add(new DocumentAction(
                         document => wvm.CanClose(),
-                        document => wvm.Close(true))
+                        document => wvm.Close(false))
                     { Caption = "取消", Image = imageList1.Images[2] /*cancel_32x32.png*/ });
                 }
             }
