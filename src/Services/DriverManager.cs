@@ -134,7 +134,7 @@ namespace DXApplication1.Services {
             if (fileRepositoryCandidates > 0 && copied == 0)
                 InstallerLogger.Warn(LogModule, $"[防线] {CmdTokens.DriverStoreWord} 仓库副本 {fileRepositoryCandidates} 个一个都没换成 (重启/PnP 可能回拷旧 sys): 载荷 {sourceSysPath}");
         }
-        private static (bool pendingReboot, bool bindUnverified, bool protocolStateChanged) InstallOrUpdateCore(
+        private static (bool pendingReboot, bool bindVerified, bool protocolStateChanged) InstallOrUpdateCore(
             string installRoot,
             bool allowUnlockRetry,
             bool forceNetcfg = false) {
@@ -200,7 +200,7 @@ namespace DXApplication1.Services {
                 return false;
             }
         }
-        private static (bool pendingReboot, bool bindUnverified, bool protocolStateChanged) InstallOrUpdateCoreInner(
+        private static (bool pendingReboot, bool bindVerified, bool protocolStateChanged) InstallOrUpdateCoreInner(
             string installRoot,
             bool allowUnlockRetry,
             bool forceNetcfg = false) {
@@ -371,6 +371,7 @@ namespace DXApplication1.Services {
                     try {
                         File.Copy(sourceSysPath, driverSysPath, overwrite: true);
                         InstallerLogger.Info(LogModule, $"驱动文件已更新: {driverSysPath}");
+                        TryOverwriteDriverStoreSys(sourceSysPath);
                         break;
                     } catch (IOException ex) when (copyRetry < MaxCopyRetry) {
                         // 内核映像卸载滞后时文件仍被锁, 间隔 2 秒重试；仍撞锁则落 .new 挂开机换入。
@@ -401,7 +402,7 @@ namespace DXApplication1.Services {
             if (!ProbeDriverIoctlStatus()) {
                 InstallerLogger.Warn(LogModule, $"驱动侧探针未通过 (GET_STATUS 非 SUCCESS / ACCESS_DENIED = {CmdTokens.BootGuardWord} 禁用态) — 需重启后复核");
             }
-            // Reaching this point means no reboot is pending. bindUnverified carries the result of
+            // Reaching this point means no reboot is pending. bindVerified carries the result of
             // ConfirmRealBinding, and the last flag is true when the protocol was not registered
             // before.
             return (false, bindingVerified, !protocolRegisteredBefore);

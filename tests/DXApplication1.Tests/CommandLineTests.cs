@@ -53,6 +53,7 @@ public class CommandLineTests
     }
 }
 
+[Collection("HKLM")]
 public class RtMastersResolverTests
 {
     [Fact]
