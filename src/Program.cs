@@ -1,3 +1,4 @@
+using System.Windows.Forms;
 using DXApplication1.Services;
 
 namespace DXApplication1
@@ -17,7 +18,7 @@ namespace DXApplication1
             {
                 InstallerLogger.Initialize();
                 CommandLineOptions options = CommandLineOptions.Current;
-                return options.Headless ? CommandMode.Run(options) : ExitCodes.Success;
+                return options.Headless ? CommandMode.Run(options) : RunWindow();
             }
             catch (Exception ex)
             {
@@ -26,6 +27,29 @@ namespace DXApplication1
                 ConsoleBridge.WriteLine($"{ex.GetType().Name}: {ex.Message}");
                 return ExitCodes.Failure;
             }
+        }
+
+        /// <summary>
+        /// The fonts load before Form1 reads them, the localizer before the first message box.
+        /// Without administrator rights Form1 says so and is not run. The outcome goes into the
+        /// log's session footer, the only way the run's result reaches the file.
+        /// </summary>
+        private static int RunWindow()
+        {
+            FontLoader.LoadEmbeddedMiSans();
+            InstallerLocalizer.Install();
+            using var form = new Form1();
+            if (form.PrecheckFailed) return ExitCodes.Success;
+            Application.Run(form);
+
+            var state = form.SharedState;
+            int code = state.ExecutionCts == null ? ExitCodes.Success
+                : state.Cancelled ? ExitCodes.UserExit
+                : !state.Succeeded ? ExitCodes.ActionFailed
+                : state.NeedsReboot ? ExitCodes.RebootRequired
+                : ExitCodes.Success;
+            InstallerLogger.WriteSessionFooter(code, ExitCodes.Describe(code), state.InstallPath);
+            return code;
         }
     }
 }

@@ -24,6 +24,7 @@ namespace DXApplication1
         private DevExpress.XtraLayout.LayoutControlItem layoutControlItemEnv;
         private DevExpress.XtraLayout.LayoutControlItem layoutControlItemInstall;
         private DevExpress.XtraLayout.LayoutControlItem layoutControlItemUninstall;
+        private DevExpress.XtraLayout.EmptySpaceItem emptySpaceItem1;
 
         private ViewModels.ActionPageViewModel Vm => this.PageViewModel as ViewModels.ActionPageViewModel;
 
@@ -63,7 +64,7 @@ namespace DXApplication1
                 EnvironmentSnapshot env = t.Result;
                 vm.State.Env = env;
                 this.lblEnv.Text = "驱动: " + DescribeStatus(env.DriverStatus) + ", 版本 " + env.DriverVersion + Environment.NewLine
-                    + "驱动服务: " + env.DriverServiceStatus + (env.DriverServiceCheckReliable ? string.Empty : " (服务状态查询失败)") + Environment.NewLine
+                    + "驱动服务: " + env.DriverServiceStatus + Environment.NewLine
                     + "绑定网卡: " + (env.BoundAdapterName ?? (env.AdapterBound ? "已绑定" : "无"));
             }
             this.RefreshNavButtons();
@@ -109,6 +110,7 @@ namespace DXApplication1
             this.layoutControlItemEnv = new DevExpress.XtraLayout.LayoutControlItem();
             this.layoutControlItemInstall = new DevExpress.XtraLayout.LayoutControlItem();
             this.layoutControlItemUninstall = new DevExpress.XtraLayout.LayoutControlItem();
+            this.emptySpaceItem1 = new DevExpress.XtraLayout.EmptySpaceItem();
             ((ISupportInitialize)this.layoutControl1).BeginInit();
             this.layoutControl1.SuspendLayout();
             ((ISupportInitialize)this.layoutControlGroup1).BeginInit();
@@ -116,6 +118,7 @@ namespace DXApplication1
             ((ISupportInitialize)this.layoutControlItemEnv).BeginInit();
             ((ISupportInitialize)this.layoutControlItemInstall).BeginInit();
             ((ISupportInitialize)this.layoutControlItemUninstall).BeginInit();
+            ((ISupportInitialize)this.emptySpaceItem1).BeginInit();
             this.SuspendLayout();
             // 
             // layoutControl1
@@ -175,7 +178,8 @@ namespace DXApplication1
                 this.simpleLabelItem1,
                 this.layoutControlItemEnv,
                 this.layoutControlItemInstall,
-                this.layoutControlItemUninstall});
+                this.layoutControlItemUninstall,
+                this.emptySpaceItem1});
             this.layoutControlGroup1.Location = new System.Drawing.Point(0, 0);
             this.layoutControlGroup1.Name = "Root";
             this.layoutControlGroup1.Size = new System.Drawing.Size(700, 460);
@@ -219,8 +223,15 @@ namespace DXApplication1
             this.layoutControlItemUninstall.Control = this.radioUninstall;
             this.layoutControlItemUninstall.Location = new System.Drawing.Point(0, 208);
             this.layoutControlItemUninstall.Name = "layoutControlItemUninstall";
-            this.layoutControlItemUninstall.Size = new System.Drawing.Size(628, 196);
+            this.layoutControlItemUninstall.Size = new System.Drawing.Size(628, 36);
             this.layoutControlItemUninstall.TextVisible = false;
+            // 
+            // emptySpaceItem1
+            // 
+            this.emptySpaceItem1.AllowHotTrack = false;
+            this.emptySpaceItem1.Location = new System.Drawing.Point(0, 244);
+            this.emptySpaceItem1.Name = "emptySpaceItem1";
+            this.emptySpaceItem1.Size = new System.Drawing.Size(628, 160);
             // 
             // ucActionPage
             // 
@@ -234,6 +245,7 @@ namespace DXApplication1
             ((ISupportInitialize)this.layoutControlItemEnv).EndInit();
             ((ISupportInitialize)this.layoutControlItemInstall).EndInit();
             ((ISupportInitialize)this.layoutControlItemUninstall).EndInit();
+            ((ISupportInitialize)this.emptySpaceItem1).EndInit();
             this.ResumeLayout(false);
         }
     }

@@ -35,7 +35,9 @@ public static class DriverDetectionService
         try { protocol = DriverManager.IsProtocolRegistered(service, throwOnProbeError: true); }
         catch (Exception ex) { errors.Add($"协议注册判不了: {ex.GetType().Name}: {ex.Message}"); }
 
-        string sysPath = ResolveInstalledSys();
+        string sysPath = null;
+        try { sysPath = ResolveInstalledSys(); }
+        catch (Exception ex) { errors.Add($"驱动文件位置判不了: {ex.Message}"); }
         bool sysPresent = sysPath != null && File.Exists(sysPath);
         string version = null;
         if (sysPresent)
