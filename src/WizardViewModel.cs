@@ -24,8 +24,8 @@ namespace DXApplication1
             // Every page view model declares its own State; the one shared instance goes to each.
             foreach (IWizardPageViewModel page in pages)
                 page.GetType().GetProperty(nameof(State))?.SetValue(page, state);
-            // The documents are added after this constructor, so the first page is shown on Load.
-            form.Load += (_, __) => ShowPage(0);
+            // The documents are added after this constructor; the view shows its first container's
+            // first document (page 0) at start-up, which is where CurrentIndex begins.
         }
 
         /// <summary>Raised by Confirm; the Install page subscribes while it is shown.</summary>
