@@ -172,7 +172,7 @@ public sealed class InstallEngine
     }
 
     /// <summary>内嵌载荷先落自解压目录, 驱动包 (inf/sys/cat) 解到 driver-staging, 其余解到安装根。返回载荷 sys 路径。</summary>
-    private string ExtractPayload()
+    internal string ExtractPayload()
     {
         string selfExtract = SelfExtractBaseDir();
         Directory.CreateDirectory(selfExtract);
