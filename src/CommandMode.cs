@@ -62,7 +62,8 @@ namespace DXApplication1
                 return Finish(!success ? ExitCodes.ActionFailed : needsReboot ? ExitCodes.RebootRequired : ExitCodes.Success, engine.ResultSummary);
             }
 
-            var uninstall = new UninstallService(decision.Path, progress, CancellationToken.None);
+            // The service admits the same given path itself, so it reaches the same decision.
+            var uninstall = new UninstallService(options.PathGiven ? options.PathValue : null, progress, CancellationToken.None);
             bool ok = uninstall.RunAsync().GetAwaiter().GetResult();
             if (ok && uninstall.Noop)
                 return Finish(ExitCodes.Success, "本机没有安装过本产品，无需卸载。");
