@@ -127,8 +127,8 @@ namespace DXApplication1.Services {
             try {
                 using var service = new ServiceController(serviceName);
                 return service.Status == ServiceControllerStatus.Running;
-            } catch (InvalidOperationException) {
-                // 服务不存在或打不开: 不算运行中
+            } catch (InvalidOperationException ex) when (ex.InnerException is Win32Exception { NativeErrorCode: 1060 }) {
+                // 服务不存在: 不算运行中; 其余查询失败 (拒绝访问、SCM 不通) 判不了, 抛给调用方
                 return false;
             }
         }
@@ -272,6 +272,7 @@ namespace DXApplication1.Services {
                 using RegistryKey root = Registry.LocalMachine.OpenSubKey(rootPath);
                 if (root == null) continue;
                 foreach (string sub in root.GetSubKeyNames()) {
+                    if (NetAdapterHelper.IsNicClassMetadataSubKey(sub)) continue;
                     using RegistryKey instance = root.OpenSubKey(sub);
                     if (instance != null && string.Equals(instance.GetValue("ComponentId") as string, componentId, StringComparison.OrdinalIgnoreCase))
                         return instance.GetValue("InfPath") as string ?? "";
@@ -387,22 +388,21 @@ namespace DXApplication1.Services {
         }
 
         /// <summary>
-        /// netcfg -q 的判读: 退出码 0 且输出 "is installed" = Present; 退出码 0/1 且输出 "is not installed" = Absent;
-        /// 拒绝访问 = AccessDenied; 退出码 0/1 而输出认不出 = Unparseable; 其余退出码 = OtherMachineFault。
+        /// netcfg -q 的判读: 退出码 0 = Present (不看输出, 本地化系统的输出不是英文); 退出码 1 且输出 "is not installed" = Absent;
+        /// 拒绝访问 = AccessDenied; 退出码 1 而输出认不出 = Unparseable; 其余退出码 = OtherMachineFault。
         /// </summary>
         internal static NetcfgQueryVerdict ParseNetcfgQueryOutput(int exitCode, string output, out NetcfgInconclusiveReason reason) {
             string text = output ?? "";
             bool notInstalled = text.IndexOf("is not installed", StringComparison.OrdinalIgnoreCase) >= 0;
-            bool installed = !notInstalled && text.IndexOf("is installed", StringComparison.OrdinalIgnoreCase) >= 0;
             reason = NetcfgInconclusiveReason.None;
-            if (exitCode == 0 && installed) return NetcfgQueryVerdict.Present;
-            if ((exitCode == 0 || exitCode == 1) && notInstalled) return NetcfgQueryVerdict.Absent;
+            if (exitCode == 0) return NetcfgQueryVerdict.Present;
+            if (exitCode == 1 && notInstalled) return NetcfgQueryVerdict.Absent;
             if (exitCode == 5 || exitCode == unchecked((int)0x80070005)
                 || text.IndexOf("0x80070005", StringComparison.OrdinalIgnoreCase) >= 0
                 || text.IndexOf("Access is denied", StringComparison.OrdinalIgnoreCase) >= 0)
                 reason = NetcfgInconclusiveReason.AccessDenied;
             else
-                reason = exitCode == 0 || exitCode == 1 ? NetcfgInconclusiveReason.Unparseable : NetcfgInconclusiveReason.OtherMachineFault;
+                reason = exitCode == 1 ? NetcfgInconclusiveReason.Unparseable : NetcfgInconclusiveReason.OtherMachineFault;
             return NetcfgQueryVerdict.Inconclusive;
         }
 

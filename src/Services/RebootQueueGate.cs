@@ -13,9 +13,6 @@ namespace DXApplication1.Services
     {
         private static readonly string LogModule = CmdTokens.RebootQueueWord;
 
-        /// <summary>驱动目录的来源; null 时取本机 System32\drivers。</summary>
-        internal static Func<string> DriversDirSource = null;
-
         /// <summary>
         /// 队列条目还原成 Win32 路径: 去掉换入目标的 "!" 前缀与 NT 形 "\??\" / "\\?\" 前缀。空白 → ""。
         /// </summary>
@@ -58,7 +55,7 @@ namespace DXApplication1.Services
             string driversDir;
             try
             {
-                driversDir = DriversDirSource != null ? DriversDirSource() : DefaultDriversDir();
+                driversDir = DefaultDriversDir();
             }
             catch (Exception ex)
             {

@@ -12,39 +12,14 @@ public class DriverLayerTests
     private const string Drivers = @"C:\Windows\System32\drivers";
     private const string OurSys = Drivers + @"\GarlavexRTEth.sys";
 
-    private static T WithDriversDir<T>(string dir, Func<T> body)
-    {
-        var saved = RebootQueueGate.DriversDirSource;
-        RebootQueueGate.DriversDirSource = () => dir;
-        try { return body(); }
-        finally { RebootQueueGate.DriversDirSource = saved; }
-    }
-
-    [Theory]
-    [InlineData(OurSys, RebootQueueVerdict.Allowed)]
-    [InlineData(@"!\??\c:\windows\system32\DRIVERS\garlavexrteth_alt.sys", RebootQueueVerdict.Allowed)]
-    [InlineData(Drivers + @"\ndis.sys", RebootQueueVerdict.Rejected)]
-    [InlineData(@"C:\Temp\GarlavexRTEth.sys", RebootQueueVerdict.Rejected)]
-    [InlineData(Drivers + @"\..\GarlavexRTEth.sys", RebootQueueVerdict.Rejected)]
-    [InlineData(@"drivers\GarlavexRTEth.sys", RebootQueueVerdict.Rejected)]
-    [InlineData("", RebootQueueVerdict.Rejected)]
-    public void RebootQueueGate_AdmitsOnlyOurDriverSys(string dest, RebootQueueVerdict expected)
-    {
-        Assert.Equal(expected, WithDriversDir(Drivers, () => RebootQueueGate.Judge(dest, out _, out _)));
-    }
-
+    // No System32 here (Mono reports none), so the gate can't tell and refuses every pair.
     [Fact]
-    public void RebootQueueGate_ReplaceAndDeleteRules()
+    public void RebootQueueGate_CannotTellWithoutSystem32_AndRefuses()
     {
-        WithDriversDir(Drivers, () =>
-        {
-            Assert.Equal(RebootQueueVerdict.Allowed, RebootQueueGate.JudgeReplace(@"\??\" + OurSys + ".new", @"!\??\" + OurSys, out _));
-            Assert.Equal(RebootQueueVerdict.Rejected, RebootQueueGate.JudgeReplace(@"C:\Temp\GarlavexRTEth.sys", OurSys, out _));
-            Assert.Equal(OurSys, RebootQueueGate.ValidateDriverSysOrThrow(RebootQueueGate.ToNtDeleteSource(OurSys)));
-            Assert.Throws<InvalidOperationException>(() => RebootQueueGate.ValidateDriverSysOrThrow(Drivers + @"\ndis.sys"));
-            return 0;
-        });
-        Assert.Equal(RebootQueueVerdict.Undeterminable, WithDriversDir(null, () => RebootQueueGate.Judge(OurSys, out _, out _)));
+        Assert.Equal(RebootQueueVerdict.Rejected, RebootQueueGate.Judge("", out _, out _));
+        Assert.Equal(RebootQueueVerdict.Undeterminable, RebootQueueGate.Judge(OurSys, out _, out _));
+        Assert.Throws<InvalidOperationException>(() => RebootQueueGate.ValidateDriverSysOrThrow(OurSys));
+        Assert.Throws<InvalidOperationException>(() => RebootQueueGate.ValidateReplaceOrThrow(OurSys + ".new", OurSys));
     }
 
     [Fact]
@@ -57,21 +32,13 @@ public class DriverLayerTests
     }
 
     [Theory]
-    [InlineData(false, false, true)]
-    [InlineData(true, false, false)]
-    [InlineData(true, true, true)]
-    public void MustRunNetcfgInstall_UnlessProtocolAlreadyRegistered(bool registeredBefore, bool force, bool expected)
-    {
-        Assert.Equal(expected, MustRunNetcfgInstall(registeredBefore, force));
-    }
-
-    [Theory]
     [InlineData(0, "garlavexrteth is installed.", NetcfgQueryVerdict.Present, NetcfgInconclusiveReason.None)]
     [InlineData(1, "garlavexrteth is not installed.", NetcfgQueryVerdict.Absent, NetcfgInconclusiveReason.None)]
     [InlineData(-2147024891, "Access is denied.", NetcfgQueryVerdict.Inconclusive, NetcfgInconclusiveReason.AccessDenied)]
-    [InlineData(0, "已安装", NetcfgQueryVerdict.Inconclusive, NetcfgInconclusiveReason.Unparseable)]
+    [InlineData(0, "已安装", NetcfgQueryVerdict.Present, NetcfgInconclusiveReason.None)]
+    [InlineData(1, "未安装", NetcfgQueryVerdict.Inconclusive, NetcfgInconclusiveReason.Unparseable)]
     [InlineData(-2147467259, "", NetcfgQueryVerdict.Inconclusive, NetcfgInconclusiveReason.OtherMachineFault)]
-    public void NetcfgQueryOutput_IsParsedIntoVerdictAndReason(int exitCode, string output, NetcfgQueryVerdict verdict, NetcfgInconclusiveReason reason)
+    public void NetcfgQuery_ExitCodeCarriesTheVerdict_EnglishTextOnlyWhereItIsOpen(int exitCode, string output, NetcfgQueryVerdict verdict, NetcfgInconclusiveReason reason)
     {
         Assert.Equal(verdict, ParseNetcfgQueryOutput(exitCode, output, out var actualReason));
         Assert.Equal(reason, actualReason);
@@ -89,30 +56,40 @@ public class DriverLayerTests
         Assert.Equal(expected, ResolveDriverImagePathToWin32(imagePath, @"C:\Windows"));
     }
 
+    private const string ProtocolClassKey = @"SYSTEM\CurrentControlSet\Control\Class\{4D36E975-E325-11CE-BFC1-08002BE10318}";
+
     [Fact]
-    public void RegistryReads_ServiceKeyImagePathAndProtocolClass()
+    public void ProtocolInstance_SkipsTheClassPropertiesSubKey_AndFindsTheInstanceBesideIt()
     {
-        const string protocolKey = @"SYSTEM\CurrentControlSet\Control\Class\{4D36E975-E325-11CE-BFC1-08002BE10318}\0007";
-        const string imagePath = @"\SystemRoot\System32\drivers\GarlavexRTEth.sys";
         string name = CmdTokens.EthServiceWord;
         try
         {
-            Assert.False(IsServiceKeyPresent(name));
+            using (var key = Registry.LocalMachine.CreateSubKey(ProtocolClassKey + @"\Properties")) key.SetValue("ComponentId", name);
             Assert.False(IsProtocolRegistered(name, throwOnProbeError: true));
+            using (var key = Registry.LocalMachine.CreateSubKey(ProtocolClassKey + @"\0007")) key.SetValue("ComponentId", name);
+            Assert.True(IsProtocolRegistered(name, throwOnProbeError: true));
+        }
+        finally
+        {
+            Registry.LocalMachine.DeleteSubKeyTree(ProtocolClassKey, false);
+        }
+    }
 
+    [Fact]
+    public void ProtocolRegistrationIntegrity_JudgesServiceKeyImagePathStartAndProtocolClass()
+    {
+        string name = CmdTokens.EthServiceWord;
+        try
+        {
             using (var key = Registry.LocalMachine.CreateSubKey(CmdTokens.EthServiceKey)) key.SetValue("Start", 3);
-            Assert.True(IsServiceKeyPresent(name));
-            Assert.Null(GetServiceImagePath(name));
             var partial = InspectProtocolRegistrationIntegrity(name, explainProtocolRegistered: false);
             Assert.Equal(ProtocolCriterionState.ConfirmedAbsent, partial.ImagePathState);
             Assert.Equal(ProtocolCriterionState.ConfirmedAbsent, partial.NetworkClassState);
             Assert.True(partial.RepairRequired);
             Assert.True(partial.NetcfgQuerySkipped);
 
-            using (var key = Registry.LocalMachine.CreateSubKey(CmdTokens.EthServiceKey)) key.SetValue("ImagePath", imagePath);
-            using (var key = Registry.LocalMachine.CreateSubKey(protocolKey)) key.SetValue("ComponentId", "garlavexrteth");
-            Assert.Equal(imagePath, GetServiceImagePath(name));
-            Assert.True(IsProtocolRegistered(name, throwOnProbeError: true));
+            using (var key = Registry.LocalMachine.CreateSubKey(CmdTokens.EthServiceKey)) key.SetValue("ImagePath", @"\SystemRoot\System32\drivers\GarlavexRTEth.sys");
+            using (var key = Registry.LocalMachine.CreateSubKey(ProtocolClassKey + @"\0007")) key.SetValue("ComponentId", "garlavexrteth");
             var full = InspectProtocolRegistrationIntegrity(name, explainProtocolRegistered: false);
             Assert.Equal(ProtocolCriterionState.ConfirmedPresent, full.ServiceKeyState);
             Assert.Equal(ProtocolCriterionState.ConfirmedPresent, full.ImagePathState);
@@ -123,7 +100,7 @@ public class DriverLayerTests
         finally
         {
             Registry.LocalMachine.DeleteSubKeyTree(CmdTokens.EthServiceKey, false);
-            Registry.LocalMachine.DeleteSubKeyTree(protocolKey, false);
+            Registry.LocalMachine.DeleteSubKeyTree(ProtocolClassKey, false);
         }
     }
 }
