@@ -14,10 +14,11 @@ namespace DXApplication1
         internal static int Run(CommandLineOptions options)
         {
             ConsoleBridge.TryAttach(out _);
+            using Mutex runMutex = Program.TryTakeRunMutex();
             int code;
             try
             {
-                code = Execute(options);
+                code = runMutex == null ? Finish(ExitCodes.AlreadyRunning, Program.AlreadyRunningText) : Execute(options);
             }
             catch (OperationCanceledException)
             {
@@ -25,6 +26,7 @@ namespace DXApplication1
             }
             InstallerLogger.WriteSessionFooter(code, ExitCodes.Describe(code), null);
             ConsoleBridge.WriteLine($"退出码: {code} {ExitCodes.Describe(code)}");
+            runMutex?.ReleaseMutex();
             return code;
         }
 

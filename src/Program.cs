@@ -1,4 +1,5 @@
 using System.Windows.Forms;
+using DevExpress.XtraEditors;
 using DXApplication1.Services;
 
 namespace DXApplication1
@@ -6,6 +7,11 @@ namespace DXApplication1
     internal static class Program
     {
         private const string LogModule = "Program";
+
+        /// <summary>整个运行期持有的系统级互斥: 同一时刻只许一个安装/卸载在跑 (窗口与命令模式同一把)。</summary>
+        internal const string RunMutexName = @"Global\" + CmdTokens.EthBase + ".Setup";
+
+        internal const string AlreadyRunningText = "另一个安装/卸载程序正在运行。请等它结束后再运行本程序。";
 
         /// <summary>
         /// Log first (every part logs through it), then the command mode when any headless switch
@@ -38,9 +44,16 @@ namespace DXApplication1
         {
             FontLoader.LoadEmbeddedMiSans();
             InstallerLocalizer.Install();
+            using Mutex runMutex = TryTakeRunMutex();
+            if (runMutex == null)
+            {
+                XtraMessageBox.Show(AlreadyRunningText, "Garlavex EtherCAT Master 安装", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return ExitCodes.AlreadyRunning;
+            }
             using var form = new Form1();
             if (form.PrecheckFailed) return ExitCodes.Success;
             Application.Run(form);
+            runMutex.ReleaseMutex();
 
             var state = form.SharedState;
             int code = state.ExecutionCts == null ? ExitCodes.Success
@@ -50,6 +63,23 @@ namespace DXApplication1
                 : ExitCodes.Success;
             InstallerLogger.WriteSessionFooter(code, ExitCodes.Describe(code), state.InstallPath);
             return code;
+        }
+
+        /// <summary>拿运行互斥; 另一个运行持有时返回 null。</summary>
+        internal static Mutex? TryTakeRunMutex()
+        {
+            var mutex = new Mutex(false, RunMutexName);
+            try
+            {
+                if (mutex.WaitOne(0)) return mutex;
+            }
+            catch (AbandonedMutexException)
+            {
+                // The previous run died; ownership passes to this one.
+                return mutex;
+            }
+            mutex.Dispose();
+            return null;
         }
     }
 }

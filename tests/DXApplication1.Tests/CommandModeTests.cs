@@ -83,6 +83,40 @@ public class CommandModeTests
         }
     }
 
+    /// <summary>Mono keeps named mutexes inside one process, so the other run is a thread here.</summary>
+    [Fact]
+    public void ARun_WhileAnotherHoldsTheRunMutex_Ends1618_AndTouchesNothing()
+    {
+        const string kernelKey = @"SYSTEM\CurrentControlSet\Control\Session Manager\kernel";
+        using (RegistryKey stash = Registry.LocalMachine.CreateSubKey(CmdTokens.RealtimeProfileKey))
+            stash.SetValue("ReservedCpuSets", new byte[] { 2, 0, 0, 0, 0, 0, 0, 0 }, RegistryValueKind.Binary);
+        Registry.LocalMachine.CreateSubKey(kernelKey).Close();
+        using var held = new ManualResetEventSlim();
+        using var release = new ManualResetEventSlim();
+        var holder = new Thread(() =>
+        {
+            using var mutex = new Mutex(true, Program.RunMutexName);
+            held.Set();
+            release.Wait();
+            mutex.ReleaseMutex();
+        });
+        holder.Start();
+        held.Wait();
+        try
+        {
+            Assert.Equal(ExitCodes.AlreadyRunning, CommandMode.Run(CommandLineOptions.Parse(new[] { "setup.exe", "--restore-rt" })));
+            using RegistryKey kernel = Registry.LocalMachine.OpenSubKey(kernelKey);
+            Assert.Empty(kernel.GetValueNames());
+        }
+        finally
+        {
+            release.Set();
+            holder.Join();
+            Registry.LocalMachine.DeleteSubKeyTree(CmdTokens.RealtimeProfileKey, false);
+            Registry.LocalMachine.DeleteSubKeyTree(kernelKey, false);
+        }
+    }
+
     [Theory]
     [InlineData("--repair", "安装器已取消覆盖更新")]
     [InlineData("--install --path", "--path 缺值")]
