@@ -28,9 +28,6 @@ namespace System
 
         public Index Start { get; }
         public Index End { get; }
-
-        public static Range StartAt(Index start) => new Range(start, new Index(0, true));
-        public static Range EndAt(Index end) => new Range(new Index(0), end);
     }
 }
 

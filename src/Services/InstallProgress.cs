@@ -5,8 +5,6 @@ namespace DXApplication1.Services;
 /// </summary>
 public class InstallProgress
 {
-    public InstallProgress() { }
-
     public InstallProgress(int percentComplete, string statusMessage, string logMessage)
     {
         PercentComplete = percentComplete;

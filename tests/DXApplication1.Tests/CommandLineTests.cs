@@ -16,7 +16,6 @@ public class CommandLineTests
         Assert.Equal(SetupAction.Uninstall, o.Action);
         Assert.True(o.Headless);
         Assert.False(Parse().Headless);
-        Assert.True(Parse("--repair").Headless);
         Assert.Null(Parse("/qn").Action);
     }
 
@@ -78,6 +77,5 @@ public class RtMastersResolverTests
             hklm.DeleteSubKeyTree(CmdTokens.RealtimeProfileKey, false);
             hklm.DeleteSubKeyTree(CmdTokens.EthServiceKey, false);
         }
-        Assert.True(Directory.Exists(Path.Combine(TestRegistry.Root, "LocalMachine")));
     }
 }

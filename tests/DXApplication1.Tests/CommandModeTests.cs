@@ -62,13 +62,26 @@ public class CommandModeTests
         Assert.Contains("本机没有安装过本产品", output);
     }
 
+    private const string KernelKey = @"SYSTEM\CurrentControlSet\Control\Session Manager\kernel";
+
+    /// <summary>A stashed ReservedCpuSets that --restore-rt writes back into the (empty) live kernel key.</summary>
+    private static void SeedRtStash()
+    {
+        using (RegistryKey stash = Registry.LocalMachine.CreateSubKey(CmdTokens.RealtimeProfileKey))
+            stash.SetValue("ReservedCpuSets", new byte[] { 2, 0, 0, 0, 0, 0, 0, 0 }, RegistryValueKind.Binary);
+        Registry.LocalMachine.CreateSubKey(KernelKey).Close();
+    }
+
+    private static void CleanRtStash()
+    {
+        Registry.LocalMachine.DeleteSubKeyTree(CmdTokens.RealtimeProfileKey, false);
+        Registry.LocalMachine.DeleteSubKeyTree(KernelKey, false);
+    }
+
     [Fact]
     public void RestoreRt_WritesTheStashBack_AndAsksForAReboot()
     {
-        const string kernelKey = @"SYSTEM\CurrentControlSet\Control\Session Manager\kernel";
-        using (RegistryKey stash = Registry.LocalMachine.CreateSubKey(CmdTokens.RealtimeProfileKey))
-            stash.SetValue("ReservedCpuSets", new byte[] { 2, 0, 0, 0, 0, 0, 0, 0 }, RegistryValueKind.Binary);
-        Registry.LocalMachine.CreateSubKey(kernelKey).Close();
+        SeedRtStash();
         try
         {
             var (code, output) = Run("--restore-rt");
@@ -78,8 +91,7 @@ public class CommandModeTests
         }
         finally
         {
-            Registry.LocalMachine.DeleteSubKeyTree(CmdTokens.RealtimeProfileKey, false);
-            Registry.LocalMachine.DeleteSubKeyTree(kernelKey, false);
+            CleanRtStash();
         }
     }
 
@@ -87,10 +99,7 @@ public class CommandModeTests
     [Fact]
     public void ARun_WhileAnotherHoldsTheRunMutex_Ends1618_AndTouchesNothing()
     {
-        const string kernelKey = @"SYSTEM\CurrentControlSet\Control\Session Manager\kernel";
-        using (RegistryKey stash = Registry.LocalMachine.CreateSubKey(CmdTokens.RealtimeProfileKey))
-            stash.SetValue("ReservedCpuSets", new byte[] { 2, 0, 0, 0, 0, 0, 0, 0 }, RegistryValueKind.Binary);
-        Registry.LocalMachine.CreateSubKey(kernelKey).Close();
+        SeedRtStash();
         using var held = new ManualResetEventSlim();
         using var release = new ManualResetEventSlim();
         var holder = new Thread(() =>
@@ -105,15 +114,14 @@ public class CommandModeTests
         try
         {
             Assert.Equal(ExitCodes.AlreadyRunning, CommandMode.Run(CommandLineOptions.Parse(new[] { "setup.exe", "--restore-rt" })));
-            using RegistryKey kernel = Registry.LocalMachine.OpenSubKey(kernelKey);
+            using RegistryKey kernel = Registry.LocalMachine.OpenSubKey(KernelKey);
             Assert.Empty(kernel.GetValueNames());
         }
         finally
         {
             release.Set();
             holder.Join();
-            Registry.LocalMachine.DeleteSubKeyTree(CmdTokens.RealtimeProfileKey, false);
-            Registry.LocalMachine.DeleteSubKeyTree(kernelKey, false);
+            CleanRtStash();
         }
     }
 

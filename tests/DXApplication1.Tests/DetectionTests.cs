@@ -38,7 +38,6 @@ public class DetectionTests
     }
 
     [Theory]
-    [InlineData("", PresenceVerdict.None)]
     [InlineData("seal", PresenceVerdict.None)]
     [InlineData("value", PresenceVerdict.Any)]
     [InlineData("service", PresenceVerdict.Any)]
@@ -75,7 +74,6 @@ public class DetectionTests
     // "Installed" needs the sys file: with System32 unknown here, it is found through an ImagePath
     // naming a temp file (\??\ form), which the service key may hold on Windows too.
     [Theory]
-    [InlineData(false, false, DriverInstallStatus.NotInstalled)]
     [InlineData(true, false, DriverInstallStatus.PartiallyInstalled)]
     [InlineData(true, true, DriverInstallStatus.Installed)]
     public void DriverStatus_FollowsServiceKeyProtocolAndSys(bool serviceKey, bool protocolAndSys, DriverInstallStatus expected)

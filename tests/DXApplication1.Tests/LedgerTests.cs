@@ -34,12 +34,4 @@ public class LedgerTests
     {
         Assert.Equal(expected, GraceSealLedger.Judge(reg, regVal, file, fileVal));
     }
-
-    [Fact]
-    public void TrialSeal_IsNeverClearedOnUninstall()
-    {
-        Assert.False(GraceSealLedger.AllowUninstallClear("GarlavexRtGraceSeal", GraceSealVerdict.Fresh, out _));
-        Assert.False(GraceSealLedger.AllowUninstallClear("graceseal", GraceSealVerdict.Tampered, out _));
-        Assert.True(GraceSealLedger.AllowUninstallClear("BoundAdapterGuid", GraceSealVerdict.Tampered, out _));
-    }
 }

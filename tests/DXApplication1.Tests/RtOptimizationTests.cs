@@ -32,12 +32,22 @@ public class RtOptimizationTests
         string root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "GarlavexEtherCAT");
         string dir = Path.Combine(root, "rt_backup");
         bool fresh = !Directory.Exists(root);
-        var existing = Directory.Exists(dir) ? Directory.GetFiles(dir) : [];
+        DateTime start = DateTime.UtcNow;
+        // The folder is the machine's: this run's receipts are the ones whose written time is not older than the run.
+        List<string> ReceiptsOfThisRun() => Directory.GetFiles(dir, "*.json")
+            .Where(f => JsonDocument.Parse(File.ReadAllText(f)).RootElement.TryGetProperty("Time", out var time) && time.GetDateTime() >= start).ToList();
+        int cpus = Math.Min(Environment.ProcessorCount, 64);
         try
         {
             var first = RtOptimizationService.Optimize(rtMasters: 1);
+            if (cpus < 2)
+            {
+                // One RT master must leave the system a core: with a single processor the mask item fails.
+                Assert.Equal((0, 0, 1), (first.Modified, first.Unchanged, first.Failed));
+                return;
+            }
             byte[] mask = RtMastersCapacity.TryReadMask()!;
-            Assert.Equal(1, RtMastersCapacity.PopCount(mask));
+            Assert.Equal(BitConverter.GetBytes(1UL << (cpus - 1)), mask);
             Assert.Equal((2, 0, 0, true, true), (first.Modified, first.Unchanged, first.Failed, first.NeedsReboot, first.Succeeded));
             using (var policy = Registry.LocalMachine.OpenSubKey(DeviceKey + @"\4&1a2b3c&0&00E0\Device Parameters\Interrupt Management\Affinity Policy")!)
             {
@@ -48,7 +58,7 @@ public class RtOptimizationTests
             var second = RtOptimizationService.Optimize(rtMasters: 1);
             Assert.Equal((0, 2, 0, false), (second.Modified, second.Unchanged, second.Failed, second.NeedsReboot));
 
-            var receipts = Directory.GetFiles(dir).Except(existing).ToList();
+            var receipts = ReceiptsOfThisRun();
             Assert.Equal(2, receipts.Count);
             foreach (var receipt in receipts)
             {
@@ -59,8 +69,8 @@ public class RtOptimizationTests
         }
         finally
         {
-            foreach (var f in Directory.GetFiles(dir).Except(existing)) File.Delete(f);
             if (fresh) Directory.Delete(root, true);
+            else ReceiptsOfThisRun().ForEach(File.Delete);
             Registry.LocalMachine.DeleteSubKeyTree(NicKey, false);
             Registry.LocalMachine.DeleteSubKeyTree(DeviceKey, false);
             Registry.LocalMachine.DeleteSubKeyTree(KernelKey, false);

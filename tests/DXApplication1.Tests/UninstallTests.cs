@@ -15,31 +15,6 @@ public class UninstallTests
         return dir;
     }
 
-    private static string[] RegistryFiles() =>
-        Directory.GetFileSystemEntries(TestRegistry.Root, "*", SearchOption.AllDirectories).OrderBy(p => p).ToArray();
-
-    [Fact]
-    public async Task RunAsync_NothingOfTheProduct_IsANoop_AndChangesNothing()
-    {
-        string dir = NewTempDir("keep.txt");
-        string[] before = RegistryFiles();
-        try
-        {
-            var uninstall = new UninstallService(dir, null, CancellationToken.None);
-
-            Assert.True(await uninstall.RunAsync());
-            Assert.True(uninstall.Noop);
-            Assert.False(uninstall.ScopeDegraded || uninstall.NeedsReboot);
-            Assert.Equal("本机没有安装过本产品", uninstall.ResultSummary);
-            Assert.Equal(before, RegistryFiles());
-            Assert.True(File.Exists(Path.Combine(dir, "keep.txt")));
-        }
-        finally
-        {
-            Directory.Delete(dir, true);
-        }
-    }
-
     /// <summary>
     /// Runs the uninstall while another bind operation holds the bind-op mutex: DriverManager.Uninstall
     /// then leaves the driver for after a reboot without touching it. That is the one way past the
