@@ -45,7 +45,7 @@ namespace DevExpress.Utils
         private Color foreColor;
         private Font font;
 
-        public AppearanceObject()
+        internal AppearanceObject()
         {
             Options = new AppearanceOptions(this);
             TextOptions = new TextOptions(this);

@@ -82,7 +82,7 @@ namespace DevExpress.XtraBars.Docking2010.Views
         }
 
         /// <summary>The control the document shows (the one passed to AddDocument).</summary>
-        public Control Control { get; }
+        internal Control Control { get; }
     }
 
     /// <summary>Operations on a view's documents.</summary>
@@ -116,14 +116,6 @@ namespace DevExpress.XtraBars.Docking2010.Views.WindowsUI
         object Parameter { get; set; }
     }
 
-    public interface IDocumentAction
-    {
-    }
-
-    public interface IWindowsUIViewController : IBaseViewController
-    {
-    }
-
     public class Document : BaseDocument
     {
         internal Document(Control control) : base(control) { }
@@ -150,7 +142,7 @@ namespace DevExpress.XtraBars.Docking2010.Views.WindowsUI
     }
 
     /// <summary>A button offered for a document: shown with Caption and Image, enabled while canExecute holds.</summary>
-    public class DocumentAction : IDocumentAction
+    public class DocumentAction
     {
         private readonly Predicate<Document> canExecute;
         private readonly Action<Document> execute;
@@ -172,13 +164,13 @@ namespace DevExpress.XtraBars.Docking2010.Views.WindowsUI
 
     public class DocumentActionCollection
     {
-        private readonly List<IDocumentAction> actions = new List<IDocumentAction>();
+        private readonly List<DocumentAction> actions = new List<DocumentAction>();
 
         internal DocumentActionCollection() { }
 
-        public void Add(IDocumentAction action) => actions.Add(action);
+        public void Add(DocumentAction action) => actions.Add(action);
 
-        internal IReadOnlyList<IDocumentAction> All => actions;
+        internal IReadOnlyList<DocumentAction> All => actions;
     }
 
     public class ContentContainerCollection
@@ -278,7 +270,6 @@ namespace DevExpress.XtraBars.Docking2010.Views.WindowsUI
         private Panel header;
         private Label captionLabel;
         private readonly List<Button> actionButtons = new List<Button>();
-        private FlowLayoutPanel navigationBar;
         private Panel content;
         private Document activeDocument;
         private string caption = string.Empty;
@@ -307,7 +298,7 @@ namespace DevExpress.XtraBars.Docking2010.Views.WindowsUI
 
         public DefaultBoolean UseTransitionAnimation { get; set; }
 
-        public IWindowsUIViewController Controller { get; }
+        public IBaseViewController Controller { get; }
 
         public string Caption
         {
@@ -319,7 +310,8 @@ namespace DevExpress.XtraBars.Docking2010.Views.WindowsUI
             }
         }
 
-        public event NavigationBarsCancelEventHandler NavigationBarsShowing;
+        /// <summary>The navigation bars are not drawn by the stand-in, so there is nothing to raise this for.</summary>
+        public event NavigationBarsCancelEventHandler NavigationBarsShowing { add { } remove { } }
 
         public event NavigationEventHandler NavigatedTo;
 
@@ -350,9 +342,8 @@ namespace DevExpress.XtraBars.Docking2010.Views.WindowsUI
                 old.ForEach(b => b.Dispose());
 
             Document document = activeDocument;
-            foreach (IDocumentAction item in args.DocumentActions.All)
+            foreach (DocumentAction action in args.DocumentActions.All)
             {
-                if (!(item is DocumentAction action)) continue;
                 var button = new Button
                 {
                     Text = action.Caption ?? string.Empty,
@@ -382,7 +373,6 @@ namespace DevExpress.XtraBars.Docking2010.Views.WindowsUI
                 header = null;
                 captionLabel = null;
                 actionButtons.Clear();
-                navigationBar = null;
                 content = null;
             }
             container = newContainer;
@@ -390,13 +380,11 @@ namespace DevExpress.XtraBars.Docking2010.Views.WindowsUI
 
             host = new Panel { Dock = DockStyle.Fill };
             content = new Panel { Dock = DockStyle.Fill };
-            navigationBar = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 48, Visible = false, Padding = new Padding(12, 6, 12, 6) };
             header = new Panel { Dock = DockStyle.Top, Height = HeaderHeight };
             captionLabel = new Label { AutoSize = true, Text = caption, UseMnemonic = false, Location = new Point(20, 16) };
             header.Controls.Add(captionLabel);
-            // Docked controls are laid out from the last added: header and bar take their edges, content the rest.
+            // Docked controls are laid out from the last added: the header takes its edge, content the rest.
             host.Controls.Add(content);
-            host.Controls.Add(navigationBar);
             host.Controls.Add(header);
             container.Controls.Add(host);
 
@@ -405,9 +393,7 @@ namespace DevExpress.XtraBars.Docking2010.Views.WindowsUI
             {
                 bar.MouseDown += OnCaptionMouseDown;
                 bar.MouseMove += OnCaptionMouseMove;
-                bar.MouseUp += OnCaptionMouseUp;
             }
-            content.MouseUp += OnCaptionMouseUp;
             ApplyCaptionAppearance();
 
             if (container is Form form) form.Load += OnContainerReady;
@@ -504,7 +490,6 @@ namespace DevExpress.XtraBars.Docking2010.Views.WindowsUI
         private void OnCaptionMouseDown(object sender, MouseEventArgs e)
         {
             if (e.Button == MouseButtons.Left) dragStart = Control.MousePosition;
-            if (e.Button == MouseButtons.Left && navigationBar.Visible) navigationBar.Visible = false;
         }
 
         private void OnCaptionMouseMove(object sender, MouseEventArgs e)
@@ -517,34 +502,7 @@ namespace DevExpress.XtraBars.Docking2010.Views.WindowsUI
             dragStart = now;
         }
 
-        /// <summary>A right click asks for the navigation bars (one button per document) unless a handler cancels.</summary>
-        private void OnCaptionMouseUp(object sender, MouseEventArgs e)
-        {
-            if (e.Button != MouseButtons.Right) return;
-            var args = new NavigationBarsCancelEventArgs();
-            NavigationBarsShowing?.Invoke(this, args);
-            if (args.Cancel)
-            {
-                navigationBar.Visible = false;
-                return;
-            }
-
-            while (navigationBar.Controls.Count > 0) navigationBar.Controls[0].Dispose();
-            foreach (BaseDocument item in Documents)
-            {
-                BaseDocument target = item;
-                var button = new Button { Text = target.Control?.Text ?? string.Empty, AutoSize = true };
-                button.Click += (s, a) =>
-                {
-                    navigationBar.Visible = false;
-                    Activate(target);
-                };
-                navigationBar.Controls.Add(button);
-            }
-            navigationBar.Visible = true;
-        }
-
-        private sealed class ViewController : IWindowsUIViewController
+        private sealed class ViewController : IBaseViewController
         {
             private readonly WindowsUIView view;
 
