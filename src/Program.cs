@@ -66,20 +66,6 @@ namespace DXApplication1
         }
 
         /// <summary>拿运行互斥; 另一个运行持有时返回 null。</summary>
-        internal static Mutex? TryTakeRunMutex()
-        {
-            var mutex = new Mutex(false, RunMutexName);
-            try
-            {
-                if (mutex.WaitOne(0)) return mutex;
-            }
-            catch (AbandonedMutexException)
-            {
-                // The previous run died; ownership passes to this one.
-                return mutex;
-            }
-            mutex.Dispose();
-            return null;
-        }
+        internal static Mutex? TryTakeRunMutex() => DriverManager.TryAcquireNamedMutex(RunMutexName, 0);
     }
 }

@@ -252,7 +252,14 @@ namespace DXApplication1.Services {
 
         /// <summary>绑定操作互斥 (跨进程); 等不到返回 null。</summary>
         private static Mutex? TryAcquireBindOpMutex(int timeoutMs) {
-            var mutex = new Mutex(false, @"Global\" + CmdTokens.EthBase + ".BindOp");
+            Mutex? mutex = TryAcquireNamedMutex(@"Global\" + CmdTokens.EthBase + ".BindOp", timeoutMs);
+            if (mutex == null) InstallerLogger.Warn(LogModule, $"{timeoutMs} ms 内等不到绑定操作互斥 (另一个绑定操作正在进行), 本趟不动驱动");
+            return mutex;
+        }
+
+        /// <summary>跨进程命名互斥; timeoutMs 内等不到返回 null。</summary>
+        internal static Mutex? TryAcquireNamedMutex(string name, int timeoutMs) {
+            var mutex = new Mutex(false, name);
             try {
                 if (mutex.WaitOne(timeoutMs)) return mutex;
             } catch (AbandonedMutexException) {
@@ -260,7 +267,6 @@ namespace DXApplication1.Services {
                 return mutex;
             }
             mutex.Dispose();
-            InstallerLogger.Warn(LogModule, $"{timeoutMs} ms 内等不到绑定操作互斥 (另一个绑定操作正在进行), 本趟不动驱动");
             return null;
         }
 

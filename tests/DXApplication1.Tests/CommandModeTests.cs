@@ -95,32 +95,19 @@ public class CommandModeTests
         }
     }
 
-    /// <summary>Mono keeps named mutexes inside one process, so the other run is a thread here.</summary>
     [Fact]
     public void ARun_WhileAnotherHoldsTheRunMutex_Ends1618_AndTouchesNothing()
     {
         SeedRtStash();
-        using var held = new ManualResetEventSlim();
-        using var release = new ManualResetEventSlim();
-        var holder = new Thread(() =>
-        {
-            using var mutex = new Mutex(true, Program.RunMutexName);
-            held.Set();
-            release.Wait();
-            mutex.ReleaseMutex();
-        });
-        holder.Start();
-        held.Wait();
         try
         {
-            Assert.Equal(ExitCodes.AlreadyRunning, CommandMode.Run(CommandLineOptions.Parse(new[] { "setup.exe", "--restore-rt" })));
+            using (new MutexHeldElsewhere(Program.RunMutexName))
+                Assert.Equal(ExitCodes.AlreadyRunning, CommandMode.Run(CommandLineOptions.Parse(new[] { "setup.exe", "--restore-rt" })));
             using RegistryKey kernel = Registry.LocalMachine.OpenSubKey(KernelKey);
             Assert.Empty(kernel.GetValueNames());
         }
         finally
         {
-            release.Set();
-            holder.Join();
             CleanRtStash();
         }
     }

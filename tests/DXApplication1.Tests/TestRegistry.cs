@@ -18,3 +18,34 @@ internal static class TestRegistry
         Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Root);
     }
 }
+
+/// <summary>
+/// Holds a named mutex on another thread until disposed: another run, as this process sees it
+/// (Mono keeps named mutexes inside one process).
+/// </summary>
+internal sealed class MutexHeldElsewhere : IDisposable
+{
+    private readonly ManualResetEventSlim _release = new();
+    private readonly Thread _holder;
+
+    internal MutexHeldElsewhere(string name)
+    {
+        using var held = new ManualResetEventSlim();
+        _holder = new Thread(() =>
+        {
+            using var mutex = new Mutex(true, name);
+            held.Set();
+            _release.Wait();
+            mutex.ReleaseMutex();
+        });
+        _holder.Start();
+        held.Wait();
+    }
+
+    public void Dispose()
+    {
+        _release.Set();
+        _holder.Join();
+        _release.Dispose();
+    }
+}

@@ -22,19 +22,8 @@ public class UninstallTests
     /// </summary>
     private static async Task<bool> RunWhileBindOpHeld(UninstallService uninstall)
     {
-        using var held = new ManualResetEventSlim();
-        using var release = new ManualResetEventSlim();
-        var holder = new Thread(() =>
-        {
-            using var mutex = new Mutex(true, @"Global\" + CmdTokens.EthBase + ".BindOp");
-            held.Set();
-            release.Wait();
-            mutex.ReleaseMutex();
-        });
-        holder.Start();
-        held.Wait();
-        try { return await uninstall.RunAsync(); }
-        finally { release.Set(); holder.Join(); }
+        using (new MutexHeldElsewhere(@"Global\" + CmdTokens.EthBase + ".BindOp"))
+            return await uninstall.RunAsync();
     }
 
     // The folder is located through the uninstall entry, but no delete is allowed here. Given as the
