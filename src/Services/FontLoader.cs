@@ -72,16 +72,18 @@ namespace DXApplication1.Services
                 }
 
                 // AddMemoryFont takes an unmanaged pointer, so the managed bytes are copied into
-                // CoTaskMem first.
+                // CoTaskMem first. GDI+ reads that buffer whenever the family renders, so it is
+                // freed only when the add fails and otherwise lives as long as the process.
                 var ptr = Marshal.AllocCoTaskMem(data.Length);
                 try
                 {
                     Marshal.Copy(data, 0, ptr, data.Length);
                     _pfc!.AddMemoryFont(ptr, data.Length);
                 }
-                finally
+                catch
                 {
                     Marshal.FreeCoTaskMem(ptr);
+                    throw;
                 }
 
                 // Takes the last family in the collection as the one just added; yields null when

@@ -430,12 +430,13 @@ public static class InstallerLogger
         if (string.IsNullOrEmpty(message)) return message;
 
         string s = message;
-        foreach (var (pattern, replacement) in _sanitizeRules)
-            s = Regex.Replace(s, pattern, replacement, RegexOptions.IgnoreCase);
-
+        // The stack tail is cut before the path rules turn its drive path into a placeholder.
         var m = _stackTail.Match(s);
         if (m.Success)
             s = s.Substring(0, m.Index) + " (堆栈已省略)";
+
+        foreach (var (pattern, replacement) in _sanitizeRules)
+            s = Regex.Replace(s, pattern, replacement, RegexOptions.IgnoreCase);
 
         // Flattens to one line so each log entry stays on a single physical line.
         s = s.Replace("\r\n", " | ").Replace("\n", " | ").Replace("\r", " | ");
@@ -525,8 +526,9 @@ public static class InstallerLogger
         {
             _writeHealth = LogStartupIssue.Unavailable;
 
+            // The running count replaces the one from the previous failure.
             if (_writeIssueDetail.Length > 0)
-                _writeIssueDetail += $" (累计丢 {_droppedWriteCount} 行)";
+                _writeIssueDetail = Regex.Replace(_writeIssueDetail, @" \(累计丢 \d+ 行\)$", "") + $" (累计丢 {_droppedWriteCount} 行)";
         }
     }
 

@@ -145,13 +145,13 @@ namespace DXApplication1.Services
                     [MarshalAs(UnmanagedType.Interface)] out INetCfgComponent ppnccItem);
         /// <summary>
         /// pmszwRefs lists other owners that still reference the component, so it may not be
-        /// removed yet.
+        /// removed yet: one COM-allocated, double-null-terminated string list that the caller
+        /// must free.
         /// </summary>
         [PreserveSig]
         int DeInstall([In, MarshalAs(UnmanagedType.Interface)] INetCfgComponent pComponent,
                       [In] ref OBO_TOKEN pOboToken,
-                      [Out, MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.LPWStr)]
-                      out string[] pmszwRefs);
+                      out IntPtr pmszwRefs);
     }
 
     [ComImport, Guid("C0E8AE99-306E-11D1-AACF-00805FC1270E"),

@@ -590,7 +590,7 @@ namespace DXApplication1.Services;
         }
 
         /// <summary>
-        /// 第 2/3 路 (CBS/WindowsUpdate) 存在信号探针: 有真内容才判存在.
+        /// 第 2/3 路 (CBS/WindowsUpdate) 存在信号探针: 同名子键在即判存在, 同名值有真内容才判存在.
         /// 空壳如实归 Clear 并写明空壳形态.
         /// </summary>
         private static PreflightJudge.ProbeReading ProbeRebootValue(string subKey, string valueName, string valuePath, string label)
@@ -602,6 +602,15 @@ namespace DXApplication1.Services;
                 {
                     return new PreflightJudge.ProbeReading(PreflightJudge.SourceState.Clear, "",
                         valuePath + " 所在键不存在", "");
+                }
+
+                // Windows signals these two with a subkey of that name; a same-named value is
+                // still read below.
+                using var flag = key.OpenSubKey(valueName);
+                if (flag != null)
+                {
+                    return new PreflightJudge.ProbeReading(PreflightJudge.SourceState.Pending, label,
+                        valuePath + " 子键存在", "");
                 }
 
                 var raw = key.GetValue(valueName);

@@ -321,9 +321,10 @@ namespace DXApplication1.Services
             }, "本产品");
 
         /// <summary>
-        /// A pair counts as dead whenever it is fully ours; liveness is not checked here.
+        /// A pair counts as dead when it is fully ours and not a live swap pair, so an armed
+        /// replacement still runs at the next boot.
         /// </summary>
-        public static bool IsDeadOurPair(string src, string dst) => IsFullyOurs(src, dst);
+        public static bool IsDeadOurPair(string src, string dst) => IsFullyOurs(src, dst) && !IsLiveOwnSwapPair(src, dst, out _);
 
         /// <summary>src 归本产品，且 dst 为空或同样归本产品。</summary>
         public static bool IsFullyOurs(string src, string dst)

@@ -76,7 +76,7 @@ public sealed class ResumeMarkerService : IResumeMarker
 
     /// <remarks>
     /// 命令格式形如 "…exe" --resume --uninstall --path P。
-    /// P 末尾不带反斜杠：尾部反斜杠会把收尾的引号转义掉, 续装就跑错目录。
+    /// P 末尾不带反斜杠：尾部反斜杠会把收尾的引号转义掉, 续装就跑错目录; 盘根 (如 D:\) 的反斜杠写成两个。
     /// </remarks>
     internal static string BuildRunOnceCommand(string exePath, ResumeRequest request)
     {
@@ -88,7 +88,7 @@ public sealed class ResumeMarkerService : IResumeMarker
         string path = request.InstallPath ?? "";
         while (path.Length > 3 && path.EndsWith("\\", StringComparison.Ordinal)) path = path[..^1];
         // An empty path omits --path entirely.
-        if (path.Length > 0) sb.Append(" --path \"").Append(path).Append('"');
+        if (path.Length > 0) sb.Append(" --path \"").Append(path).Append(path.EndsWith("\\", StringComparison.Ordinal) ? "\\" : "").Append('"');
 
         // 续装带的两个开关不能丢。
         int n = request.RtMasters is >= 1 and <= 4 ? request.RtMasters : 1;

@@ -56,13 +56,15 @@ public sealed class RtOptimizationCore
     /// <summary>失败项的回执编号 (Id)。</summary>
     public List<int> FailedItems { get; } = new();
 
-    public RtOptimizationResult Run()
+    public RtOptimizationResult Run(CancellationToken cancellationToken = default)
     {
         _progress?.Report($"RT 优化{(_dryRun ? " (演练, 不写系统)" : "")}: RT 主站数 {_rtMasters}{(_rtMastersExplicit ? "" : " (沿用本机)")}");
         byte[]? rtMask = ApplyReservedCpuSets();
         // 掩码算不出 (主站数不可用) 时网卡中断无核可钉, 只留掩码那一项失败。
-        if (rtMask != null) ApplyNicAffinity(rtMask);
+        // 掩码之后取消: 不再钉网卡, 回执照写 (记下已改的掩码), 再抛取消。
+        if (rtMask != null && !cancellationToken.IsCancellationRequested) ApplyNicAffinity(rtMask);
         WriteReceipt();
+        cancellationToken.ThrowIfCancellationRequested();
 
         // RtOptimization 模块的 NOTE 行会落盘, 格式即日志尾部判读所认的「RT 优化完成: 修改 N 项」。
         InstallerLogger.Notice(LogModule, $"RT 优化完成: 修改 {Modified} 项, 已在位 {Unchanged} 项, 失败 {Failed} 项{(_dryRun ? " (演练)" : "")}");

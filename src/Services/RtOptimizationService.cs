@@ -34,7 +34,7 @@ public static class RtOptimizationService
             progress?.Report("正在执行 RT 实时优化...");
 
             core = new RtOptimizationCore(false, progress, rtMasters, rtMastersExplicit);
-            return core.Run();
+            return core.Run(cancellationToken);
         }
         catch (OperationCanceledException)
         {

@@ -665,6 +665,8 @@ namespace DXApplication1.Services
 
                 if (!string.IsNullOrEmpty(desc))
                 {
+                    string containing = null;
+                    int containingCount = 0;
                     foreach (var rec in npcapList)
                     {
                         var pcapName = rec.Item1;
@@ -674,13 +676,18 @@ namespace DXApplication1.Services
                             continue;
                         }
                         // Containment is tested both ways, so a short description such as a
-                        // generic adapter name can match the first longer pcap description that
-                        // contains it.
+                        // generic adapter name can match a longer pcap description that contains
+                        // it. It counts only when one entry matches; otherwise the MAC decides.
                         if (pcapDesc.Contains(desc, StringComparison.OrdinalIgnoreCase) ||
                             desc.Contains(pcapDesc, StringComparison.OrdinalIgnoreCase))
                         {
-                            return pcapName;
+                            containing = pcapName;
+                            containingCount++;
                         }
+                    }
+                    if (containingCount == 1)
+                    {
+                        return containing;
                     }
                 }
 

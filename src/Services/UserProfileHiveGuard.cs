@@ -84,7 +84,9 @@ namespace DXApplication1.Services
 
             bool exists;
             // If existence cannot even be checked, refuse rather than assume the folder is absent.
-            try { exists = Directory.Exists(directory); }
+            // Directory.Exists would read such a failure as "absent", so the attributes are read.
+            try { exists = (File.GetAttributes(directory) & FileAttributes.Directory) != 0; }
+            catch (Exception ex) when (ex is FileNotFoundException or DirectoryNotFoundException) { exists = false; }
             catch { foundPath = directory; return true; }
             if (!exists)
                 return false;

@@ -50,6 +50,9 @@ namespace DXApplication1.Services;
 
                         var missing = MissingCrtOf(path, out var missingConfirmed);
                         if (!missingConfirmed) rep.Confirmed = false;
+                        // A module that imports any VC++ runtime needs it, even when none is missing.
+                        if (VcRuntimeProbeCore.ReadPeImportNames(path, out _, out _).Any(VcRuntimeProbeCore.IsVcCrtModule))
+                            rep.Required = true;
                         foreach (var m in missing)
                         {
                             rep.Required = true;

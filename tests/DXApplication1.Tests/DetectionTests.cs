@@ -8,6 +8,7 @@ namespace DXApplication1.Tests;
 public class DetectionTests
 {
     private const string ProtocolKey = @"SYSTEM\CurrentControlSet\Control\Class\{4D36E975-E325-11CE-BFC1-08002BE10318}\0007";
+    private const string ServicingRebootPendingKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Component Based Servicing\RebootPending";
 
     private static string NewTempDir()
     {
@@ -18,14 +19,18 @@ public class DetectionTests
 
     private static void CleanRegistry()
     {
-        foreach (string key in new[] { CmdTokens.EthServiceKey, ProtocolKey, InstallRootAdmission.UninstallEntryRegistryPath, CmdTokens.SoftwareProductKey })
+        foreach (string key in new[] { CmdTokens.EthServiceKey, ProtocolKey, InstallRootAdmission.UninstallEntryRegistryPath, CmdTokens.SoftwareProductKey, ServicingRebootPendingKey })
             Registry.LocalMachine.DeleteSubKeyTree(key, false);
     }
 
     [Fact]
-    public void Capture_OnThisMachine_ReportsUnsupportedPlatform_AndDecidesTheDriverStatus()
+    public void Capture_OnThisMachine_ReportsUnsupportedPlatform_DecidesTheDriverStatus_AndSeesAPendingReboot()
     {
-        var snap = EnvironmentChecker.Capture();
+        // Servicing waits for a reboot: Windows marks that with a RebootPending subkey.
+        Registry.LocalMachine.CreateSubKey(ServicingRebootPendingKey)!.Dispose();
+        EnvironmentSnapshot snap;
+        try { snap = EnvironmentChecker.Capture(); }
+        finally { CleanRegistry(); }
 
         Assert.False(snap.OperatingSystemSupported);
         Assert.StartsWith("需要原生 x64 Windows 10 1903", snap.PlatformError);
@@ -35,6 +40,7 @@ public class DetectionTests
         // The service manager cannot be asked here: that is a failed query, not a stopped service.
         Assert.False(snap.DriverServiceCheckReliable);
         Assert.Equal("查询失败", snap.DriverServiceStatus);
+        Assert.Equal(GateVerdict.Reject, snap.RebootPendingVerdict);
     }
 
     [Theory]
