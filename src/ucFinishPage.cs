@@ -201,16 +201,13 @@ namespace DXApplication1
             this.lblStateTitle.Height = 24;
             this.lblStateTitle.Appearance.Font = new Font("Segoe UI", 10F, FontStyle.Bold);
             this.lblStateTitle.Appearance.Options.UseFont = true;
-            stateBox.Controls.Add(this.lblStateTitle);
 
             // 依次加两行状态标签 (Dock=Top 堆叠, 先加"驱动"再加"程序", 最终显示顺序程序在上)。
             string[] rowOrder = new string[] { "程序", "驱动" };
             // Dock=Top places each newly added control above the ones added before it, so the rows
-            // go in reverse ("驱动" first, then "程序"). On screen "程序" ends up on top. _stateLabels
-            // is filled in the order it is added, so index 0 is "驱动"'s label and index 1 is "程序"'s
-            // label. RefreshDriverStatePanel writes "程序" into index 0 and "驱动" into index 1, which
-            // means each text lands in the other row's label. Reordering this loop changes which
-            // label each text ends up in.
+            // go in reverse ("驱动" first, then "程序"). On screen "程序" ends up on top. Each label
+            // is inserted at the front of _stateLabels, so index 0 is "程序"'s label and index 1 is
+            // "驱动"'s label, the indices RefreshDriverStatePanel writes them to.
             for (int i = rowOrder.Length - 1; i >= 0; i--)
             {
                 LabelControl lbl = new LabelControl();
@@ -219,9 +216,11 @@ namespace DXApplication1
                 lbl.Height = 26;
                 lbl.Appearance.Font = new Font("Segoe UI", 9F);
                 lbl.Appearance.Options.UseFont = true;
-                this._stateLabels.Add(lbl);
+                this._stateLabels.Insert(0, lbl);
                 stateBox.Controls.Add(lbl);
             }
+            // The title is added last, so it docks above both rows.
+            stateBox.Controls.Add(this.lblStateTitle);
 
             // stateBox is added after the four Dock=Top labels. Dock layout gives the right 190 px
             // to the box, and the labels fill the remaining width.
@@ -480,7 +479,7 @@ namespace DXApplication1
             if (this.lblRtOptimize != null)
             {
                 this.lblRtOptimize.Visible = true;
-                this.lblRtOptimize.Text = BuildRtOptimizeText(state);
+                this.lblRtOptimize.Text = "RT 优化: " + BuildRtOptimizeText(state);
             }
         }
 

@@ -73,6 +73,8 @@ namespace DXApplication1
             {
                 this.SetAllEnabled(false);
                 this.lblEnvWarning.Text = "环境检测未完成, 请返回上一页完成检测。";
+                this.lblEnvWarning.Visible = true;
+                this.layoutControlItemEnvWarning.Visibility = DevExpress.XtraLayout.Utils.LayoutVisibility.Always;
                 vm.EnvironmentOk = false;
                 this.RefreshNavButtons();
                 this.WizardViewModel.PageCompleted();
@@ -177,8 +179,8 @@ namespace DXApplication1
             // Disk space only blocks install, since uninstall writes nothing new.
             if (!env.DiskSpaceOk && !isUninstall)
                 blockers.Add($"目标盘 {env.TargetDrive} 可用空间不足 (至少需要 {InstallResourceRequirements.ToMb(env.RequiredDiskBytes)} MB)");
-            // Only checked for uninstall.
-            if (isUninstall && !env.NetcfgAvailable)
+            // Only checked for install: the protocol cannot be installed without the component.
+            if (!isUninstall && !env.NetcfgAvailable)
                 blockers.Add("系统网络配置组件缺失, 无法安装网络协议");
 
             var gateDetails = new List<string>();

@@ -31,7 +31,7 @@ namespace DXApplication1.ViewModels
         /// </summary>
         public string Path { get => path; set => path = value ?? string.Empty; }
 
-        public int RtMasters { get; set; }
+        public int RtMasters { get; set; } = 1;
 
         public bool RunRtOptimize { get; set; }
 

@@ -50,6 +50,8 @@ public class WizardTests
         Click(form, "下一步");
         PumpUntil(() => ShownPage(form) is ucOptionsPage);
         Assert.False(Action(form, "下一步").Enabled);
+        // The action is Install, which needs the network configuration component this machine lacks.
+        Assert.Contains("系统网络配置组件缺失", All(form).Single(c => c.Name == "lblEnvWarning").Text);
         Click(form, "上一步");
         PumpUntil(() => ShownPage(form) is ucActionPage);
 
