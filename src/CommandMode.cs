@@ -35,15 +35,15 @@ namespace DXApplication1
             if (InstallerLogger.StartupIssue == LogStartupIssue.Unavailable)
                 return Finish(ExitCodes.LogUnavailable, "日志落点不可用, 本次装不了: " + InstallerLogger.StartupIssueDetail);
             if (options.RepairRequested)
-                return Finish(ExitCodes.PathInvalid, "安装器已取消覆盖更新。请使用「安装」完成升级。");
+                return Finish(ExitCodes.InvalidCommandLine, "安装器已取消覆盖更新。请使用「安装」完成升级。");
             if (options.RestoreRt)
                 return RestoreRt();
             if (options.Action is not SetupAction action)
-                return Finish(ExitCodes.PathInvalid, "没有指定动作: 请加 --install 或 --uninstall。");
+                return Finish(ExitCodes.InvalidCommandLine, "没有指定动作: 请加 --install 或 --uninstall。");
             if (options.PathGiven && options.PathValueMissing)
-                return Finish(ExitCodes.PathInvalid, "--path 缺值: 请在 --path 后给出安装目录。");
+                return Finish(ExitCodes.InvalidCommandLine, "--path 缺值: 请在 --path 后给出安装目录。");
             if (options.RtMastersGiven && options.RtMastersError != null)
-                return Finish(ExitCodes.PathInvalid, options.RtMastersError);
+                return Finish(ExitCodes.InvalidCommandLine, options.RtMastersError);
 
             InstallRootAdmission.Evaluate(options.PathGiven ? options.PathValue : null, action,
                 options.PathGiven ? RootSource.CommandLine : RootSource.Caller, out RootDecision decision);

@@ -42,7 +42,7 @@ namespace DXApplication1
         public const int LogUnavailable = 1622;
 
         /// <summary>命令行参数对该动作不可用.</summary>
-        public const int PathInvalid = 1639;
+        public const int InvalidCommandLine = 1639;
 
         /// <summary>操作成功, 但要重启才生效; 与 Windows Installer 通用码 ERROR_SUCCESS_REBOOT_REQUIRED 同值.</summary>
         public const int RebootRequired = 3010;
@@ -62,7 +62,7 @@ namespace DXApplication1
                 case ProductMismatch: return "(定位不到本产品的安装目录, 而机器上还有残留)";
                 case AlreadyRunning: return "(另一个安装/卸载事务正在跑)";
                 case LogUnavailable: return "(日志哪里都写不进去, 该动作已停手)";
-                case PathInvalid: return "(命令行参数对该动作不可用)";
+                case InvalidCommandLine: return "(命令行参数对该动作不可用)";
                 case RebootRequired: return "(操作成功, 重启后生效)";
                 // Any undefined value, negative numbers included, ends up here.
                 default: return "(未知退出码)";

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Net.NetworkInformation;
 using Microsoft.Win32;
 using DXApplication1.Models;
+using PritaRia;
 
 namespace DXApplication1.Services
 {
@@ -67,8 +68,7 @@ namespace DXApplication1.Services
 
             try
             {
-                using (RegistryKey classKey = Registry.LocalMachine.OpenSubKey(
-                    @"SYSTEM\CurrentControlSet\Control\Class\{4d36e972-e325-11ce-bfc1-08002be10318}"))
+                using (RegistryKey classKey = Registry.LocalMachine.OpenSubKey(PhysicalEthernetNic.NicClassKey))
                 {
                     // A missing class key gives an empty MAC without logging.
                     if (classKey == null) return "";
@@ -160,8 +160,7 @@ namespace DXApplication1.Services
                 {
                     if (key == null) return null;
 
-                    object value = key.GetValue(RegistryValueBoundGuid);
-                    string guid = value as string;
+                    string guid = key.GetValue(RegistryValueBoundGuid) as string;
                     return string.IsNullOrWhiteSpace(guid) ? null : guid;
                 }
             }

@@ -161,7 +161,7 @@ namespace DXApplication1.Services {
                     DisableAllAdapterBindings();
                     bindingsAfterPrimary = CountEnabledBindings(DriverServiceName);
                     if (bindingsAfterPrimary != 0)
-                        InstallerLogger.Warn(LogModule, $"检测: 二次解绑后仍为 {bindingsAfterPrimary}。动作: 不阻塞全新安装。下一步: {CmdTokens.NetcfgL} 后 M65 再绑。");
+                        InstallerLogger.Warn(LogModule, $"检测: 二次解绑后仍为 {bindingsAfterPrimary}。动作: 不阻塞全新安装。下一步: {CmdTokens.NetcfgL} 后再绑。");
                     else
                         InstallerLogger.Info(LogModule, "检测: 二次解绑后 CountEnabledBindings==0。动作: 继续全新安装。");
                 }
@@ -209,12 +209,12 @@ namespace DXApplication1.Services {
             // When installRoot lacks the INF or the sys, the driver-staging directory is used, but
             // only if it holds both files; otherwise the original paths fail the checks below.
             if (!File.Exists(sourceInfPath) || !File.Exists(sourceSysPath)) {
-                string staging = Path.Combine(DriverStagingDir, DriverInfFileName);
+                string stagingInf = Path.Combine(DriverStagingDir, DriverInfFileName);
                 string stagingSys = Path.Combine(DriverStagingDir, DriverSysFileName);
-                if (File.Exists(staging) && File.Exists(stagingSys)) {
+                if (File.Exists(stagingInf) && File.Exists(stagingSys)) {
                     InstallerLogger.Info(LogModule, $"检测: {installRoot} 无完整驱动三件套。原因: 载荷解到 driver-staging。动作: 改用 {DriverStagingDir}");
                     installRoot = DriverStagingDir;
-                    sourceInfPath = staging;
+                    sourceInfPath = stagingInf;
                     sourceSysPath = stagingSys;
                 }
             }

@@ -14,7 +14,7 @@ namespace DXApplication1.Services;
 
 /// <summary>
 /// 只读环境探测（不修改系统）。
-/// 供向导使用的最近结果必须通过 <see cref="InstallerViewModel.EnvironmentSnapshot"/> 取得；
+/// 供向导使用的最近结果必须通过 <see cref="DXApplication1.Models.InstallState.Env"/> 取得；
 /// 不要从本类某次返回值隐式推导另一个快照。
 /// </summary>
 public static class EnvironmentChecker
@@ -41,11 +41,11 @@ public static class EnvironmentChecker
         CheckIotAndSoftRealTimeCim(snap);
 
         InstallerLogger.Info(LogModule,
-            $"环境快照: 管理员={snap.IsAdmin}, 系统版本={os.Summary}, 磁盘={snap.TargetDrive} 剩余 {snap.FreeDiskBytes / 1_000_000} MB " +
-            $"(需要 {snap.RequiredDiskBytes / 1_000_000} MB), " +
-            $"自解压落点={snap.TempPath}, 自解压盘={snap.TempDrive} 剩余 {snap.TempFreeBytes / 1_000_000} MB " +
-            $"(需要 {snap.RequiredTempBytes / 1_000_000} MB), " +
-            $"可用内存 {snap.AvailableMemoryBytes / 1_000_000} MB, {CmdTokens.Netcfg}={snap.NetcfgVerdict}, " +
+            $"环境快照: 管理员={snap.IsAdmin}, 系统版本={os.Summary}, 磁盘={snap.TargetDrive} 剩余 {InstallResourceRequirements.ToMb(snap.FreeDiskBytes)} MB " +
+            $"(需要 {InstallResourceRequirements.ToMb(snap.RequiredDiskBytes)} MB), " +
+            $"自解压落点={snap.TempPath}, 自解压盘={snap.TempDrive} 剩余 {InstallResourceRequirements.ToMb(snap.TempFreeBytes)} MB " +
+            $"(需要 {InstallResourceRequirements.ToMb(snap.RequiredTempBytes)} MB), " +
+            $"可用内存 {InstallResourceRequirements.ToMb(snap.AvailableMemoryBytes)} MB, {CmdTokens.Netcfg}={snap.NetcfgVerdict}, " +
             $"待重启={snap.RebootPendingVerdict}, VC++={snap.VcRuntimeVerdict}, " +
             $"驱动={snap.DriverStatus}/{snap.DriverVersion}, 服务={snap.DriverServiceStatus}, " +
             $"RT优化已完成={snap.RtOptimizationDone}, IoT={snap.IsWindowsIot}, " +
@@ -307,9 +307,8 @@ public static class EnvironmentChecker
     /// </summary>
     internal static void CheckResourcesCore(EnvironmentSnapshot snap, string? installRoot, IResourceProbe probe)
     {
-        // With no install root given, this default is used. LogDefaultRootVolume repeats the same
-        // literal and compares drives against it, so the two must stay equal.
-        var root = string.IsNullOrWhiteSpace(installRoot) ? @"C:\GARLAVEX\EtherCAT_Master" : installRoot!;
+        // With no install root given, this default is used.
+        var root = string.IsNullOrWhiteSpace(installRoot) ? InstallRootAdmission.DefaultRoot : installRoot!;
         snap.InstallRoot = root;
 
         // The writability probe uses the process temp path. The space check uses the self-extract
@@ -666,8 +665,7 @@ public static class EnvironmentChecker
     /// </summary>
     private static void LogDefaultRootVolume(EnvironmentSnapshot snap, string targetVolume, IResourceProbe probe)
     {
-        const string defaultRoot = @"C:\GARLAVEX\EtherCAT_Master";
-        string defaultVolume = TryVolumeOf(defaultRoot);
+        string defaultVolume = TryVolumeOf(InstallRootAdmission.DefaultRoot);
         if (defaultVolume.Length == 0 || string.Equals(defaultVolume, targetVolume, StringComparison.OrdinalIgnoreCase))
             return;   // 同一个盘（或判不了盘符）— 上面已经判过
 
@@ -682,8 +680,8 @@ public static class EnvironmentChecker
         }
 
         InstallerLogger.Info(LogModule,
-            $"本次安装根 {snap.InstallRoot} 在 {targetVolume}, 与默认根 {defaultRoot} ({defaultVolume}) 不同盘; " +
-            $"默认根盘剩余 {defaultSpace.FreeBytes / 1_000_000} MB (只做旧版检测, 不写载荷)");
+            $"本次安装根 {snap.InstallRoot} 在 {targetVolume}, 与默认根 {InstallRootAdmission.DefaultRoot} ({defaultVolume}) 不同盘; " +
+            $"默认根盘剩余 {InstallResourceRequirements.ToMb(defaultSpace.FreeBytes)} MB (只做旧版检测, 不写载荷)");
     }
 
     /// <summary>向导页显示用的一行话：所需空间由哪几部分组成。</summary>

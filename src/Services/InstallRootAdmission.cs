@@ -54,7 +54,7 @@ namespace DXApplication1.Services
             }
         }
 
-        // --- (1) 去脏: 形态判定 ---
+        // --- 去脏: 形态判定 ---
 
         /// <summary>看一个路径能不能用, 返回问题分类、规整后的路径与说明。</summary>
         /// <remarks>
@@ -134,7 +134,7 @@ namespace DXApplication1.Services
                 return (RootIssue.IllegalChars, null, $"路径含非法字符 '{full[bad]}': {core}");
             }
 
-            // --- (2) 探活: 那个位置值不值得继续想 ---
+            // --- 探活: 那个位置值不值得继续想 ---
 
             string root = Path.GetPathRoot(full) ?? string.Empty;
             // A bare root such as C:\ keeps its trailing separator. Every other path drops it, so

@@ -24,8 +24,6 @@ namespace DXApplication1.Services
             public bool Bound;
         }
 
-        private const string NicClassKey = @"SYSTEM\CurrentControlSet\Control\Class\{4d36e972-e325-11ce-bfc1-08002be10318}";
-
         private static readonly string GarlavexLinkageKey = CmdTokens.EthLinkageKey;
 
         /// <summary>上一轮 EnumeratePhysical 中读不动的网卡类子键个数; 0 = 全部读到。</summary>
@@ -62,7 +60,7 @@ namespace DXApplication1.Services
                 var boundGuids = GetGarlavexBoundGuids();
                 // 只认当前在场 (非 NotPresent) 的接口, 类键里残留的实例子键不算网卡。
                 var liveGuids = GetLiveInterfaceGuids();
-                using (RegistryKey root = Registry.LocalMachine.OpenSubKey(NicClassKey))
+                using (RegistryKey root = Registry.LocalMachine.OpenSubKey(PhysicalEthernetNic.NicClassKey))
                 {
                     if (root == null)
                     {
@@ -165,7 +163,7 @@ namespace DXApplication1.Services
             var set = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             try
             {
-                using (RegistryKey root = Registry.LocalMachine.OpenSubKey(NicClassKey))
+                using (RegistryKey root = Registry.LocalMachine.OpenSubKey(PhysicalEthernetNic.NicClassKey))
                 {
                     // Null means the class key is missing, which is different from an empty set
                     // meaning no instances were found.
@@ -282,7 +280,7 @@ namespace DXApplication1.Services
             if (BindingRegistryProbe != null) return BindingRegistryProbe();
             try
             {
-                using (RegistryKey cls = Registry.LocalMachine.OpenSubKey(NicClassKey))
+                using (RegistryKey cls = Registry.LocalMachine.OpenSubKey(PhysicalEthernetNic.NicClassKey))
                 {
                     if (cls == null) return false;
                     using (RegistryKey lk = Registry.LocalMachine.OpenSubKey(GarlavexLinkageKey))

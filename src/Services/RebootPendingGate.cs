@@ -154,7 +154,7 @@ namespace DXApplication1.Services;
                     RenameValuePath + " 值存在但无条目 (MultiString 0 条), 无排队中的文件变更", "");
             }
 
-            int ourPairs = 0, otherPairs = 0, blankEntries = 0, unreadableEntries = 0;
+            int ourPairs = 0, otherPairs = 0, blankEntries = 0, blockingPairs = 0;
             int satisfiedPairs = 0, foreignOnlyPairs = 0;
             var otherSamples = new List<string>();
             var foreignOnlySamples = new List<string>();
@@ -199,9 +199,9 @@ namespace DXApplication1.Services;
                 if (kind == ForeignKind.BlocksOurInstall)
                 {
                     // Pairs that touch product files and still exist on disk are counted in
-                    // unreadableEntries. A non-zero count makes the reading Pending, not
+                    // blockingPairs. A non-zero count makes the reading Pending, not
                     // Unreadable.
-                    unreadableEntries++;
+                    blockingPairs++;
                     AddBlockingSample(blockingSamples, src, dst, installRoot, "");
                     continue;
                 }
@@ -250,7 +250,7 @@ namespace DXApplication1.Services;
                     var kind = ClassifyForeign(tail, "", installRoot, out var tailWhy);
                     if (kind == ForeignKind.BlocksOurInstall)
                     {
-                        unreadableEntries++;
+                        blockingPairs++;
                         AddBlockingSample(blockingSamples, tail, "", installRoot, " (未成对尾条)");
                     }
                     else if (kind == ForeignKind.ForeignOnly)
@@ -279,14 +279,14 @@ namespace DXApplication1.Services;
                     evidence + "; 判不了条目: " + unreadable, "");
             }
 
-            if (unreadableEntries > 0)
+            if (blockingPairs > 0)
             {
                 string detail = "本产品文件的待重启操作未完成: " + string.Join(" ; ", blockingSamples)
                     + " — 开机时会替换/删除本产品的同一批文件, 覆盖或删除本次安装装入的内容, 必须先重启";
                 // Shows the total only when it exceeds the samples listed; AddBlockingSample keeps
                 // at most 3.
-                if (unreadableEntries > blockingSamples.Count)
-                    detail += " (共 " + unreadableEntries + " 对, 列前 " + blockingSamples.Count + " 条)";
+                if (blockingPairs > blockingSamples.Count)
+                    detail += " (共 " + blockingPairs + " 对, 列前 " + blockingSamples.Count + " 条)";
                 return new PreflightJudge.ProbeReading(PreflightJudge.SourceState.Pending, detail, evidence, "");
             }
 
@@ -321,12 +321,10 @@ namespace DXApplication1.Services;
             // Both sides are checked for ownership, but disk state is probed on one side only: the
             // source, or the target when the source is blank.
             bool ours = IsOurProductPath(src, installRoot) || IsOurProductPath(dst, installRoot);
-            bool unreadable;
-            string describe = IsBlankEntry(src) ? dst : src;
+            string probedEntry = IsBlankEntry(src) ? dst : src;
             // Disk state is checked before ownership, so an entry whose file is already gone
             // counts as Satisfied even when it points at product files.
-            bool satisfied = IsAlreadySatisfied(describe, out unreadable, out var probeWhy);
-            if (satisfied)
+            if (IsAlreadySatisfied(probedEntry, out bool unreadable, out var probeWhy))
             {
                 return ForeignKind.Satisfied;
             }
@@ -513,8 +511,7 @@ namespace DXApplication1.Services;
         private static void AddBlockingSample(List<string> samples, string src, string dst, string? installRoot, string suffix)
         {
             if (samples.Count >= 3) return;
-            var ours = OurPathOf(src, dst, installRoot);
-            samples.Add(ours + suffix);
+            samples.Add(OurPathOf(src, dst, installRoot) + suffix);
         }
 
         /// <summary>

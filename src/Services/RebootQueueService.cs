@@ -29,9 +29,6 @@ namespace DXApplication1.Services
         /// </summary>
         private const string SwapArmedUtcValueName = "LastBootSwapArmedUtc";
 
-        private const int MoveFileReplaceExisting = 0x1;
-        private const int MoveFileDelayUntilReboot = 0x4;
-
         public static RebootQueueService Instance { get; } = new RebootQueueService();
 
         private static readonly string LogModule = CmdTokens.RebootQueueWord;
@@ -208,9 +205,8 @@ namespace DXApplication1.Services
             StampSwapArmedOrThrow(DateTime.UtcNow);
             // The normalized source goes to MoveFileExW together with the target returned by
             // Judge.
-            string gated = NormalizeEntry(sourcePath);
             // 重启时执行，目标已存在则覆盖。
-            if (!NativeMoveFile.MoveFileExW(gated, target, MoveFileReplaceExisting | MoveFileDelayUntilReboot))
+            if (!NativeMoveFile.MoveFileExW(NormalizeEntry(sourcePath), target, NativeMoveFile.MOVEFILE_REPLACE_EXISTING | NativeMoveFile.MOVEFILE_DELAY_UNTIL_REBOOT))
             {
                 int err = Marshal.GetLastWin32Error();
                 InstallerLogger.Error(LogModule, $"排队失败: 换入对写入被系统拒绝 win32={err}");
@@ -421,7 +417,7 @@ namespace DXApplication1.Services
                 // stamp.
                 return DateTime.TryParse(raw, System.Globalization.CultureInfo.InvariantCulture,
                                          System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.AssumeUniversal,
-                                         out var v) ? v : (DateTime?)null;
+                                         out var v) ? v : null;
             }
             catch (Exception ex)
             {

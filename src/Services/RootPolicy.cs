@@ -53,7 +53,7 @@ internal abstract class RootPolicyBase : IRootPolicy
     /// <summary>
     /// Default rejection exit code shared by all policies shown.
     /// </summary>
-    public virtual int RejectCode => 1639;
+    public virtual int RejectCode => ExitCodes.InvalidCommandLine;
 
     /// <summary>
     /// By default only a path with no issue is admitted; every issue is rejected.
@@ -83,7 +83,7 @@ internal sealed class UninstallRootPolicy : RootPolicyBase
 
     public override bool RequiresProductFingerprint => true;
 
-    public override int RejectCode => 1639;
+    public override int RejectCode => ExitCodes.InvalidCommandLine;
 
     /// <summary>
     /// Uninstall is lenient so an existing product can still be removed: an existing file or

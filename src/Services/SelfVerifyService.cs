@@ -196,15 +196,15 @@ namespace DXApplication1.Services
             //    a) 开机替换挂队列 (.new 文件已落盘)
             //    b) 文件已就绪, 重启时新驱动自动生效
             string drivers = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "drivers");
-            string sysDir = Path.Combine(drivers, CmdTokens.SysName);
-            string altSysDir = Path.Combine(drivers, CmdTokens.AltSysName);
+            string sysPath = Path.Combine(drivers, CmdTokens.SysName);
+            string altSysPath = Path.Combine(drivers, CmdTokens.AltSysName);
             var imagePath = GetDriverImagePath();
             // ImagePath only picks which of the two driver file names is checked; an empty or
             // unreadable ImagePath falls back to the primary name, so this row alone cannot tell a
             // missing ImagePath from a correct one.
             string currentTarget = imagePath.EndsWith(CmdTokens.AltSysName, StringComparison.OrdinalIgnoreCase)
-                ? altSysDir
-                : sysDir;                                                  // ImagePath 当前目标
+                ? altSysPath
+                : sysPath;                                                  // ImagePath 当前目标
 
             var newTargetRow = new NicVerifyRow
             {
@@ -245,8 +245,8 @@ namespace DXApplication1.Services
             // 2) ImagePath 切换状态 — ImagePath 非空且其目标文件存在
             bool imagePathFullyAligned = !string.IsNullOrEmpty(imagePath)
                 && (imagePath.EndsWith(CmdTokens.AltSysName, StringComparison.OrdinalIgnoreCase)
-                    ? File.Exists(altSysDir)
-                    : File.Exists(sysDir));
+                    ? File.Exists(altSysPath)
+                    : File.Exists(sysPath));
             var imagePathRow = new NicVerifyRow
             {
                 Name = "驱动加载路径",

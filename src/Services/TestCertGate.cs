@@ -138,18 +138,18 @@ internal static class TestCertGate
     internal static bool IsProductionSignerPair(string sysThumb, string catThumb, out string detail)
     {
         bool same = string.Equals(sysThumb, catThumb, StringComparison.Ordinal);
-        bool prod = DriverManager.IsKnownProductionSigner(sysThumb);
+        bool prodSys = DriverManager.IsKnownProductionSigner(sysThumb);
         bool prodCat = DriverManager.IsKnownProductionSigner(catThumb);
-        bool devSys = DriverManager.IsMicrosoftWhcpSigner(sysThumb);
-        bool devCat = DriverManager.IsMicrosoftWhcpSigner(catThumb);
+        bool whcpSys = DriverManager.IsMicrosoftWhcpSigner(sysThumb);
+        bool whcpCat = DriverManager.IsMicrosoftWhcpSigner(catThumb);
         // A mixed pair is accepted only when each side is a production or WHCP signer. A
         // production sys with a WHCP cat passes, and so does the reverse. Two different production
         // thumbprints do not pass, because neither is WHCP and they are not the same.
-        bool whcpPair = (prod && devCat) || (devSys && prodCat) || (devSys && devCat);
+        bool whcpPair = (prodSys && whcpCat) || (whcpSys && prodCat) || (whcpSys && whcpCat);
         // An identical sys/cat thumbprint is enough only when it belongs to production or WHCP. An
         // identical test thumbprint never reaches Production here.
-        bool ok = (same && (prod || devSys)) || whcpPair;
-        detail = $"sys 签名者={sysThumb}; cat 签名者={catThumb}; 一致={same}; 生产EV={prod}; 微软WHCP={devSys}/{devCat}";
+        bool ok = (same && (prodSys || whcpSys)) || whcpPair;
+        detail = $"sys 签名者={sysThumb}; cat 签名者={catThumb}; 一致={same}; 生产EV={prodSys}; 微软WHCP={whcpSys}/{whcpCat}";
         return ok;
     }
 
@@ -282,7 +282,7 @@ internal static class TestCertGate
         if (string.IsNullOrWhiteSpace(thumbprint)) return;
         try
         {
-            using var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(CmdTokens.SoftwareProductKey + @"\TestCertImports");
+            using var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(CmdTokens.SoftwareProductKey + @"\" + TestCertRecordSubKey);
             if (key is null) return;
             var list = new List<string>();
             // A value of any other type, such as a single string, is ignored and replaced by the

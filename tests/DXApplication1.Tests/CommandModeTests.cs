@@ -121,7 +121,7 @@ public class CommandModeTests
     public void UnusableArguments_End1639(string args, string told)
     {
         var (code, output) = Run(args.Split(' '));
-        Assert.Equal(Low8(ExitCodes.PathInvalid), code);
+        Assert.Equal(Low8(ExitCodes.InvalidCommandLine), code);
         Assert.Contains(told, output);
     }
 }
