@@ -54,8 +54,7 @@ namespace DXApplication1.Services
         {
             try
             {
-                var asm = Assembly.GetExecutingAssembly();
-                using Stream? stream = asm.GetManifestResourceStream(resourceName);
+                using Stream? stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceName);
                 // The resource name must match the default namespace plus folder plus file name
                 // exactly, or this stream is null.
                 if (stream is null)

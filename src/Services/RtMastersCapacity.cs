@@ -103,12 +103,10 @@ public static class RtMastersCapacity
     public static string Describe(int requested)
     {
         int effective = ResolveEffective(requested, out string source);
-        string maskText;
-
         // The mask is read again here, separately from ResolveEffective, so the displayed mask is
         // not necessarily the one that call used.
         byte[]? mask = TryReadMask();
-        maskText = mask is { Length: > 0 } ? FormatMask(mask) : "缺失";
+        string maskText = mask is { Length: > 0 } ? FormatMask(mask) : "缺失";
 
         var text = $"本机可并发主站数 = {effective}"
             + $"（RT 核 = {effective} 颗, ReservedCpuSets={maskText}, 来源: {source}）";

@@ -65,7 +65,7 @@ public static class RtMastersResolver
         var fromParams = TryReadDword(ParametersKeyPath, CoresValueName, "活位置 Parameters");
         if (fromParams is not null)
         {
-            Services.InstallerLogger.Info("RtMasters", $"取值来源①: 活位置 Parameters\\RtReservedCores={fromParams.Value}");
+            InstallerLogger.Info("RtMasters", $"取值来源①: 活位置 Parameters\\RtReservedCores={fromParams.Value}");
             return fromParams;
         }
 
@@ -74,18 +74,18 @@ public static class RtMastersResolver
         // clamped.
         if (cores is >= MinMasters and <= MaxMasters)
         {
-            Services.InstallerLogger.Info("RtMasters", $"活位置无 RtReservedCores (容器被删/驱动未建), 取值来源②: ReservedCpuSets 权威掩码回算 = {cores}");
+            InstallerLogger.Info("RtMasters", $"活位置无 RtReservedCores (容器被删/驱动未建), 取值来源②: ReservedCpuSets 权威掩码回算 = {cores}");
             return cores;
         }
 
         var stash = TryReadDword(StashKeyPath, DeclaredValueName, "RT 配置保留仓");
         if (stash is not null)
         {
-            Services.InstallerLogger.Info("RtMasters", $"活位置/掩码都判不出, 取值来源③: 保留仓 RtMastersDeclared={stash.Value} (声明值, 不代表已生效)");
+            InstallerLogger.Info("RtMasters", $"活位置/掩码都判不出, 取值来源③: 保留仓 RtMastersDeclared={stash.Value} (声明值, 不代表已生效)");
             return stash;
         }
 
-        Services.InstallerLogger.Warn("RtMasters", $"活位置/掩码/保留仓都判不出 RT 主站数, 本次按默认 {DefaultMasters} 处理");
+        InstallerLogger.Warn("RtMasters", $"活位置/掩码/保留仓都判不出 RT 主站数, 本次按默认 {DefaultMasters} 处理");
         return null;
     }
 
@@ -104,12 +104,12 @@ public static class RtMastersResolver
             // Only REG_DWORD values arrive as int. A QWORD or string with a valid number is logged
             // as out of range and skipped.
             if (v is int i && i is >= MinMasters and <= MaxMasters) return i;
-            Services.InstallerLogger.Warn("RtMasters", $"{label} 的 {valueName} 不在 {MinMasters}..{MaxMasters} ({v}), 跳下一级取值");
+            InstallerLogger.Warn("RtMasters", $"{label} 的 {valueName} 不在 {MinMasters}..{MaxMasters} ({v}), 跳下一级取值");
             return null;
         }
         catch (Exception ex)
         {
-            Services.InstallerLogger.Warn("RtMasters", $"读 {label}\\{valueName} 失败 (跳下一级): {ex.GetType().Name}: {ex.Message}");
+            InstallerLogger.Warn("RtMasters", $"读 {label}\\{valueName} 失败 (跳下一级): {ex.GetType().Name}: {ex.Message}");
             return null;
         }
     }

@@ -4,11 +4,10 @@ namespace DXApplication1.Services;
 
 /// <summary>
 /// RT 优化服务门面 — 供 SetupInstaller 和主窗口调用
-/// 遵循 MANUFACTURING_SETUP_LOG_INVARIANTS.md 不变量
-/// I1: RT 机制是 A/B-DC 同步的唯一硬时序基础
-/// I2: 同一主机不可多实例应用优化
-/// I3: 不做回滚
-/// I5: try-catch + 返回非破坏性结果 + 日志
+/// RT 机制是 A/B-DC 同步的唯一硬时序基础
+/// 同一主机不可多实例应用优化
+/// 不做回滚
+/// try-catch + 返回非破坏性结果 + 日志
 /// </summary>
 public static class RtOptimizationService
 {
@@ -63,14 +62,13 @@ public static class RtOptimizationService
     private static void LogError(string message) => InstallerLogger.Error("RtOptimization", message);
 
     // 常量（从原 scripts 路径适配为 exe 路径）
-    private const string InstallRoot = @"C:\GARLAVEX\EtherCAT_Master";
     private const int ScriptTimeoutMs = 300000; // 5 分钟，兼容已有调用点
 
     /// <summary>
     /// Returns false when the folder is gone; returns true while either the marker file or
     /// Garlavex.Core.dll is missing.
     /// </summary>
-    public static bool ShouldOptimize(string installRoot = InstallRoot)
+    public static bool ShouldOptimize(string installRoot = InstallRootAdmission.DefaultRoot)
     {
         // 仍存在 installRoot 才进行优化（防止卸载后重复执行）
         if (!Directory.Exists(installRoot)) return false;

@@ -211,8 +211,7 @@ namespace DXApplication1.Services
                 }
                 // The whole device list is stored as one JSON string value. Each capture replaces
                 // the previous blob entirely, but only when at least one device was found.
-                var blob = JsonSerializer.Serialize(entries);
-                stash.SetValue(IrqAffinityValue, blob, RegistryValueKind.String);
+                stash.SetValue(IrqAffinityValue, JsonSerializer.Serialize(entries), RegistryValueKind.String);
                 kept.Add($"IrqAffinity({entries.Count}设备)");
                 InstallerLogger.Info(LogModule, $"保留 IrqAffinity={entries.Count} 个设备 → HKLM\\{PreservedProfileKeyPath}");
             }
@@ -306,7 +305,7 @@ namespace DXApplication1.Services
                     // Without a stash, only the trio completion and the missing check run.
                     if (stash == null)
                     {
-                        InstallerLogger.Info(LogModule, $"保留仓不存在 (本机从未捕获过 RT 配置), 只做装完自洽核对");
+                        InstallerLogger.Info(LogModule, "保留仓不存在 (本机从未捕获过 RT 配置), 只做装完自洽核对");
                     }
                     else
                     {
@@ -398,7 +397,7 @@ namespace DXApplication1.Services
                 }
                 // A reboot is requested only when at least one of the two locations was actually
                 // written.
-                if (wroteAny) { restored.Add($"AllowedInterfaceGuids 已写回"); needsReboot = true; }
+                if (wroteAny) { restored.Add("AllowedInterfaceGuids 已写回"); needsReboot = true; }
             }
             catch (Exception ex)
             {
@@ -456,7 +455,7 @@ namespace DXApplication1.Services
                 // A live mask is never replaced by the stashed one.
                 if (kernel.GetValue(ReservedCpuSetsValue) != null) return; // live 已有, 不覆盖
                 kernel.SetValue(ReservedCpuSetsValue, stashed, RegistryValueKind.Binary);
-                restored.Add($"ReservedCpuSets 已写回");
+                restored.Add("ReservedCpuSets 已写回");
                 needsReboot = true;
                 InstallerLogger.Info(LogModule, $"恢复 ReservedCpuSets={PreviewValue(stashed)} → HKLM\\{KernelKeyPath}, 需重启生效");
             }
@@ -534,8 +533,7 @@ namespace DXApplication1.Services
         {
             try
             {
-                var kernelRaw = ReadLiveKernel(ReservedCpuSetsValue);
-                byte[]? kernelMask = kernelRaw as byte[];
+                byte[]? kernelMask = ReadLiveKernel(ReservedCpuSetsValue) as byte[];
                 using var parm = Registry.LocalMachine.OpenSubKey(DriverParametersKeyPath, true);
                 if (parm == null) return;
                 var coresRaw = parm.GetValue(RtReservedCoresValue);
@@ -563,9 +561,9 @@ namespace DXApplication1.Services
                 else if (coresRaw != null && stampRaw == null)
                 {
                     WriteApplyTimeStamp(parm);
-                    restored.Add($"RtReservedApplyTimeStamp (补写)");
+                    restored.Add("RtReservedApplyTimeStamp (补写)");
                     needsReboot = true;
-                    InstallerLogger.Info(LogModule, $"补齐 RtReservedApplyTimeStamp=当前 UTC FILETIME (缺它驱动判不出 RT live), 需重启生效");
+                    InstallerLogger.Info(LogModule, "补齐 RtReservedApplyTimeStamp=当前 UTC FILETIME (缺它驱动判不出 RT live), 需重启生效");
                 }
             }
             catch (Exception ex)

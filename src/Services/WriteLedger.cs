@@ -26,7 +26,7 @@ namespace DXApplication1.Services
         /// <summary>
         /// Keeps only the exception type and message, e.g. "IOException: Access denied".
         /// </summary>
-        public void Failed(string op, System.Exception ex, bool needsReboot = false, bool blocking = true)
+        public void Failed(string op, Exception ex, bool needsReboot = false, bool blocking = true)
             => Failed(op, ex.GetType().Name + ": " + ex.Message, needsReboot, blocking);
 
         /// <summary>
@@ -76,15 +76,13 @@ namespace DXApplication1.Services
 
             if (failures.Count > 0)
             {
-                string s = failHeadline + " " + string.Join("; ", System.Linq.Enumerable.Select(
-                    failures, f => f.Op + "(" + f.Detail + ")"));
+                string s = failHeadline + " " + string.Join("; ", failures.Select(f => f.Op + "(" + f.Detail + ")"));
                 if (soft.Count > 0)
-                    s += "; 另有未写上: " + string.Join("; ", System.Linq.Enumerable.Select(soft, f => f.Op));
+                    s += "; 另有未写上: " + string.Join("; ", soft.Select(f => f.Op));
                 return s;
             }
 
-            return successText + " 另有未写上: " + string.Join("; ",
-                System.Linq.Enumerable.Select(soft, f => f.Op + "(" + f.Detail + ")"));
+            return successText + " 另有未写上: " + string.Join("; ", soft.Select(f => f.Op + "(" + f.Detail + ")"));
         }
     }
 }

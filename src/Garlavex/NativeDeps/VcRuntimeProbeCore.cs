@@ -79,12 +79,12 @@ namespace Garlavex.NativeDeps {
             var names = new List<string>();
             try {
                 var b = File.ReadAllBytes(pePath);
-                if (b.Length < 64 || b[0] != (byte)'M' || b[1] != (byte)'Z') return names;   // 过短或非 MZ
+                if (b.Length < 64 || b[0] != 'M' || b[1] != 'Z') return names;   // 过短或非 MZ
                 var e_lfanew = BitConverter.ToInt32(b, 60);
                 // The 24 bytes cover the 4-byte PE signature plus the 20-byte file header that
                 // follows it.
                 if (e_lfanew < 0 || e_lfanew + 24 > b.Length) return names;
-                if (b[e_lfanew]!=(byte)'P' || b[e_lfanew+1]!=(byte)'E' || b[e_lfanew+2]!=(byte)0) return names;
+                if (b[e_lfanew]!='P' || b[e_lfanew+1]!='E' || b[e_lfanew+2]!=0) return names;
                 var optHdr = e_lfanew + 24;
                 var magic = BitConverter.ToUInt16(b, optHdr);
                 // Magic 0x20B marks PE32+; any other value is read with the PE32 layout. The
