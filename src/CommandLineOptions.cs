@@ -94,7 +94,6 @@ namespace DXApplication1
             string tok;
             int n;
             string reason;
-            int probe;
             // Index 0 is the executable path from Environment.GetCommandLineArgs, so parsing
             // starts at 1.
             for (i = 1; i < av.Length; i++)
@@ -139,7 +138,7 @@ namespace DXApplication1
                     // 下一项不是开关 (或是整数, 含负数) 就当作值; 否则按空值交给解析器报错。
                     bool hasValue = i + 1 < av.Length &&
                                     (!av[i + 1].StartsWith("-", StringComparison.Ordinal) ||
-                                     Int32.TryParse(av[i + 1], out probe));
+                                     Int32.TryParse(av[i + 1], out _));
                     // When there is no value the resolver gets an empty string; its reason is
                     // stored on failure either way.
                     if (RtMastersResolver.TryParseExplicit(hasValue ? av[++i] : "", out n, out reason))

@@ -119,7 +119,7 @@ namespace DXApplication1
         /// 离开向导前 (用户点「完成」) 再弹一次 MessageBox 强提示必须重启, 不直接调用关机命令。
         /// 弹窗是同步的: 用户关掉提示后向导才退出。
         /// </summary>
-        private static void TriggerReboot(InstallState state)
+        private static void PromptReboot(InstallState state)
         {
             // A null state is treated as an install when choosing the reboot wording.
             var kind = RebootNotice.For(state?.Action ?? SetupAction.Install,
@@ -221,7 +221,7 @@ namespace DXApplication1
                             {
                                 // 需要重启时, 离开前再次提示。
                                 if (wvm.State.NeedsReboot && wvm.State.Succeeded && !wvm.State.Cancelled)
-                                    TriggerReboot(wvm.State);
+                                    PromptReboot(wvm.State);
                                 // The reboot prompt is modal, so the wizard closes only after the
                                 // user dismisses it. If the prompt itself fails, that is logged
                                 // and the close still happens.

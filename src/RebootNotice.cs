@@ -96,13 +96,11 @@ public static class RebootNotice
     /// <summary>Leave 关向导正文 = Headline + Cause + 手动重启提示 + NextStep.</summary>
     public static string LeavePrompt(RebootNoticeKind kind)
         => Headline(kind) + "。\r\n\r\n" + Cause(kind) + "\r\n\r\n" +
-           "本安装向导不会自动重启电脑 (避免关机蓝屏事故)。\r\n" +
-           "请保存工作后, 从 开始菜单 → 电源 → 重启 手动重启电脑。\r\n" + NextStep(kind);
+           ManualRestart + "\r\n" + NextStep(kind);
 
     /// <summary>DoReboot 关向导正文（只提示手动重启 + 下一步）.</summary>
     public static string DoRebootBody(RebootNoticeKind kind)
-        => "本安装向导不会自动重启电脑 (避免关机蓝屏事故)。\r\n" +
-           "请保存工作后, 从 开始菜单 → 电源 → 重启 手动重启电脑。\r\n" + NextStep(kind);
+        => ManualRestart + "\r\n" + NextStep(kind);
 
     /// <summary>
     /// Short log tag that mirrors Cause for each kind. As in Headline, Cause and NextStep, every

@@ -40,7 +40,7 @@ namespace DXApplication1
 
         /// <summary>
         /// Cached driver-running probe for one visit to the page. PopulateResults,
-        /// SetupRebootCountdown, the prompt and DoReboot all read it, so they agree on the same
+        /// ShowRebootArea, the prompt and DoReboot all read it, so they agree on the same
         /// RebootNoticeKind. OnPageReady resets it to null so each entry probes again.
         /// </summary>
         private bool? _driverRunningSnapshot;
@@ -125,16 +125,15 @@ namespace DXApplication1
                 this.BeginInvoke(new System.Action(() =>
                 {
                     if (this.IsDisposed) return;
-                    string body = RebootNotice.PopupBody(kind);
                     DialogResult r = XtraMessageBox.Show(
                         DevExpress.LookAndFeel.UserLookAndFeel.Default, this,
-                        body,
+                        RebootNotice.PopupBody(kind),
                         "Garlavex 安装程序 - 必须重启",
                         MessageBoxButtons.YesNo,
                         MessageBoxIcon.Warning,
                         MessageBoxDefaultButton.Button1);
                     // Choosing No only closes the popup. The in-page reboot area set up by
-                    // SetupRebootCountdown stays visible.
+                    // ShowRebootArea stays visible.
                     if (r == DialogResult.Yes)
                     {
                         this.DoReboot("完成页强制提示选择立即重启");
@@ -245,7 +244,7 @@ namespace DXApplication1
                     string installPath = this.Vm?.State?.InstallPath;
                     // An empty InstallPath falls back to the fixed default directory, so the
                     // program row still reports something.
-                    if (string.IsNullOrWhiteSpace(installPath)) installPath = "C:\\GARLAVEX\\EtherCAT_Master";
+                    if (string.IsNullOrWhiteSpace(installPath)) installPath = InstallRootAdmission.DefaultRoot;
                     string exePath = Path.Combine(installPath, "Garlavex_EtherCAT_Master.exe");
                     // 20971520 = 20 × 1024 × 1024, the 20 MB floor from the comment above. A
                     // smaller file at this path is treated as not ready. Any IO error leaves
@@ -263,10 +262,9 @@ namespace DXApplication1
                     bool rawRunning = false;
                     try
                     {
-                        var kres = CoreNative.ProbeKernelDevice();
-                        // A result of 0 from the kernel probe counts as running. Any other value
+                        // A Present result from the kernel probe counts as running. Any other value
                         // or an exception falls through to the SCM check.
-                        if (kres == 0) rawRunning = true;
+                        if (CoreNative.ProbeKernelDevice() == CoreNative.DeviceProbeResult.Present) rawRunning = true;
                     }
                     catch { }
                     if (!rawRunning)
@@ -453,12 +451,12 @@ namespace DXApplication1
 
             PopulateRtLines(this.Vm.State);
 
-            // QA P1#2: 安装成功且无需重启时才露"打开配置工具"按钮（卸载/失败/需重启不显示）
+            // 安装成功且无需重启时才露"打开配置工具"按钮（卸载/失败/需重启不显示）
             this.btnLaunchApp.Visible = (action == SetupAction.Install)
                                         && succeeded
                                         && !this.Vm.State.NeedsReboot;
 
-            SetupRebootCountdown(this.Vm.State);
+            ShowRebootArea(this.Vm.State);
         }
 
         /// <summary>填"RT 主站 / RT 优化"两行。</summary>
@@ -468,9 +466,9 @@ namespace DXApplication1
             {
                 // The RT master count is only meaningful for an install. For repair and uninstall
                 // the row is hidden.
-                bool isIn = state.Action == SetupAction.Install;
-                this.lblRtMasters.Visible = isIn;
-                if (isIn)
+                bool isInstall = state.Action == SetupAction.Install;
+                this.lblRtMasters.Visible = isInstall;
+                if (isInstall)
                 {
                     this.lblRtMasters.Text = $"RT 主站: {state.RtMasters}";
                 }
@@ -612,7 +610,7 @@ namespace DXApplication1
         /// 需重启时显示重启强提示区与"立即重启 / 稍后手动重启"按钮;
         /// 本向导不自动重启, 由用户决定。
         /// </summary>
-        private void SetupRebootCountdown(InstallState state)
+        private void ShowRebootArea(InstallState state)
         {
             // The area is hidden first so that a repeat visit without a reboot requirement clears
             // buttons left from an earlier state.
@@ -677,13 +675,9 @@ namespace DXApplication1
             try
             {
                 InstallerLogger.Info(LogModule, "用户要求立即重启 (" + reason + "); 本向导不自动重启, 改为提示用户手动重启");
-                RebootNoticeKind kind;
-                {
-                    var action = Vm?.State?.Action;
-                    // With no state, the action falls back to the enum's default value when
-                    // choosing the notice kind.
-                    kind = RebootNotice.For(action.GetValueOrDefault(), DriverRunningNow());
-                }
+                // With no state, the action falls back to the enum's default value when
+                // choosing the notice kind.
+                RebootNoticeKind kind = RebootNotice.For(Vm?.State?.Action ?? default, DriverRunningNow());
                 XtraMessageBox.Show(this, RebootNotice.DoRebootBody(kind), "Garlavex 安装程序", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 (this.FindForm() as Form1)?.Close();
             }

@@ -12,7 +12,7 @@ using DXApplication1.ViewModels;
 namespace DXApplication1
 {
     /// <summary>
-    /// Step 3 — runs the selected action (install or uninstall) on a background
+    /// Install page — runs the selected action (install or uninstall) on a background
     /// task, with live progress, cancellation, and result display.
     ///
     /// Execution contract (single-run, driven by the shell's navigation):
@@ -302,7 +302,7 @@ namespace DXApplication1
             string msg = "";
             bool needsReboot = false;
             bool driverWasRunning = false;
-            string? noOpMsg = null;
+            string? uninstallNotice = null;
             try
             {
                 switch (action)
@@ -318,9 +318,9 @@ namespace DXApplication1
                         needsReboot = uninstall.NeedsReboot;
                         msg = uninstall.ResultSummary;
                         if (success && uninstall.Noop)
-                            noOpMsg = "本机没有安装过本产品，无需卸载。";
+                            uninstallNotice = "本机没有安装过本产品，无需卸载。";
                         else if (success && uninstall.ScopeDegraded)
-                            noOpMsg = "卸载未做全：已跳过删除安装目录，该目录仍留在机器上（其余步骤已完成）。";
+                            uninstallNotice = "卸载未做全：已跳过删除安装目录，该目录仍留在机器上（其余步骤已完成）。";
                         // The uninstall path always reports the driver as not running.
                         driverWasRunning = false;
                         break;
@@ -354,8 +354,8 @@ namespace DXApplication1
 
             // Message precedence on success: uninstall no-op/partial notice, then the engine
             // summary, then a generated text that mentions the restart when needed.
-            return noOpMsg != null
-                ? (true, noOpMsg, needsReboot, driverWasRunning)
+            return uninstallNotice != null
+                ? (true, uninstallNotice, needsReboot, driverWasRunning)
                 : !string.IsNullOrWhiteSpace(msg)
                     ? (true, msg, needsReboot, driverWasRunning)
                     : needsReboot

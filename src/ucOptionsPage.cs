@@ -71,7 +71,7 @@ namespace DXApplication1
             // run so the wizard picks up EnvironmentOk = false.
             if (env == null)
             {
-                this.SetAllEnabled(false);
+                this.SetRtMastersEnabled(false);
                 this.lblEnvWarning.Text = "环境检测未完成, 请返回上一页完成检测。";
                 this.lblEnvWarning.Visible = true;
                 this.layoutControlItemEnvWarning.Visibility = DevExpress.XtraLayout.Utils.LayoutVisibility.Always;
@@ -81,7 +81,7 @@ namespace DXApplication1
                 return;
             }
 
-            this.SetAllEnabled(true);
+            this.SetRtMastersEnabled(true);
 
             this.ApplyPathDefault(vm);
             this.ApplyRtOptimizeForced(env);
@@ -100,7 +100,7 @@ namespace DXApplication1
             this.WizardViewModel.PageCompleted();
         }
 
-        private void SetAllEnabled(bool enabled)
+        private void SetRtMastersEnabled(bool enabled)
         {
             this.spinRtMasters.Enabled = enabled;
         }
@@ -149,15 +149,15 @@ namespace DXApplication1
         }
 
         /// <summary>
-        /// The path is fixed; the same literal goes to State, the label and the view model, so all
-        /// three must change together.
+        /// The path is fixed to the product's default root, which goes to State, the label and the
+        /// view model.
         /// </summary>
         private void ApplyPathDefault(ViewModels.OptionsPageViewModel vm)
         {
             if (vm.State != null)
-                vm.State.InstallPath = "C:\\GARLAVEX\\EtherCAT_Master";
-            this.lblPath.Text = "C:\\GARLAVEX\\EtherCAT_Master";
-            vm.Path = "C:\\GARLAVEX\\EtherCAT_Master";
+                vm.State.InstallPath = InstallRootAdmission.DefaultRoot;
+            this.lblPath.Text = InstallRootAdmission.DefaultRoot;
+            vm.Path = InstallRootAdmission.DefaultRoot;
         }
 
         /// <summary>

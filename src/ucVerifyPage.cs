@@ -226,7 +226,6 @@ namespace DXApplication1
             var row = gridView1.GetRow(e.RowHandle) as NicVerifyRow;
             if (row == null) return;
 
-            AppearanceObject app = e.Appearance;
             Color fore;
             switch (row.Status)
             {
@@ -236,15 +235,14 @@ namespace DXApplication1
                 // NotBound and Unknown share the neutral grey.
                 default: fore = ColorNeutral; break;
             }
-            app.ForeColor = fore;
+            e.Appearance.ForeColor = fore;
         }
 
         private void gridView1_CustomColumnDisplayText(object sender, CustomColumnDisplayTextEventArgs e)
         {
             if (e.Column == colStatus)
             {
-                object raw = e.Value;
-                if (raw is NicVerifyStatus s)
+                if (e.Value is NicVerifyStatus s)
                 {
                     switch (s)
                     {
@@ -258,10 +256,9 @@ namespace DXApplication1
             }
             else if (e.Column == colSlaveCount)
             {
-                object raw = e.Value;
                 // Only negative counts are replaced; 0 still shows as 0, meaning bound but no
                 // answer.
-                if (raw is int n && n < 0) e.DisplayText = "—";
+                if (e.Value is int n && n < 0) e.DisplayText = "—";
             }
         }
 

@@ -2,7 +2,7 @@ using DXApplication1.Models;
 
 namespace DXApplication1.ViewModels
 {
-    // 安装/更新/重装意图页 (spec 4): 这台设备原来装了什么 + 可选修复模式 (仅已安装时).
+    // 安装/更新/重装意图页: 这台设备原来装了什么 + 可选修复模式 (仅已安装时).
     internal class ActionPageViewModel : IWizardPageViewModel
     {
         public InstallState State { get; set; }

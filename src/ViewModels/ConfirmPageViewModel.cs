@@ -3,7 +3,7 @@ using DXApplication1.Models;
 
 namespace DXApplication1.ViewModels
 {
-    // 确认页 (spec 4.5): 安装/更新会话二次确认 — 列出路径 / RtMasters / 会发生什么, 用户二次确认后才真动手.
+    // 确认页: 安装/更新会话二次确认 — 列出路径 / RtMasters / 会发生什么, 用户二次确认后才真动手.
     internal class ConfirmPageViewModel : IWizardPageViewModel
     {
         public InstallState State { get; set; }
