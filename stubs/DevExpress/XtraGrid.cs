@@ -92,7 +92,7 @@ namespace DevExpress.XtraGrid
             {
                 PropertyDescriptor field = fields?.Find(column.FieldName ?? string.Empty, true);
                 DataGridViewColumn gridColumn = field != null && field.PropertyType == typeof(bool)
-                    ? (DataGridViewColumn)new DataGridViewCheckBoxColumn()
+                    ? new DataGridViewCheckBoxColumn()
                     : new DataGridViewTextBoxColumn();
                 gridColumn.Name = column.Name ?? column.FieldName;
                 gridColumn.HeaderText = column.Caption ?? column.FieldName;
