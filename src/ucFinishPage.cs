@@ -132,7 +132,7 @@ namespace DXApplication1
                         MessageBoxButtons.YesNo,
                         MessageBoxIcon.Warning,
                         MessageBoxDefaultButton.Button1);
-                    // Choosing No only closes the popup. The in-page reboot area set up by
+                    // Choosing No only closes the popup. The in-page reboot area shown by
                     // ShowRebootArea stays visible.
                     if (r == DialogResult.Yes)
                     {

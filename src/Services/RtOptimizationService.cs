@@ -61,7 +61,6 @@ public static class RtOptimizationService
     private static void LogWarning(string message) => InstallerLogger.Warn("RtOptimization", message);
     private static void LogError(string message) => InstallerLogger.Error("RtOptimization", message);
 
-    // 常量（从原 scripts 路径适配为 exe 路径）
     private const int ScriptTimeoutMs = 300000; // 5 分钟，兼容已有调用点
 
     /// <summary>
